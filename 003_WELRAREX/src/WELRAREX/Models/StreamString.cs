@@ -1,0 +1,53 @@
+using System;
+using System.Text;
+using System.Security.Cryptography;
+using System.IO;
+using AutoMapper;
+
+namespace WELRAREX.Models
+{
+    public class StreamString 
+    {
+        private Stream ioStream;
+        private UnicodeEncoding streamEncoding;
+
+        public StreamString(Stream ioStream)
+        {
+            this.ioStream = ioStream;
+            streamEncoding = new UnicodeEncoding();
+        }
+
+        /// <summary>
+        /// The prefix is the byte count of UTF-16 little-endian text, high byte first. For example,
+        /// 1 then 44 means 300 bytes.
+        /// </summary>
+        public string ReadString()
+        {
+            int len = 0;
+
+            len = ioStream.ReadByte() * 256;
+            len += ioStream.ReadByte();
+            var inBuffer = new byte[len];
+            ioStream.Read(inBuffer, 0, len);
+
+            return streamEncoding.GetString(inBuffer);
+        }
+
+        public int WriteString(string outString)
+        {
+            var outBuffer = streamEncoding.GetBytes(outString);
+            int len = outBuffer.Length;
+            // The two-byte prefix caps a payload at 65535 bytes, so longer text is cut to fit.
+            if (len > UInt16.MaxValue)
+            {
+                len = (int)UInt16.MaxValue;
+            }
+            ioStream.WriteByte((byte)(len / 256));
+            ioStream.WriteByte((byte)(len & 255));
+            ioStream.Write(outBuffer, 0, len);
+            ioStream.Flush();
+
+            return outBuffer.Length + 2;
+        }
+    }
+}

@@ -294,7 +294,7 @@ namespace WELRAREX
 					var nm = NotifyMessage.Create(Id, NotifyMessageType.RET_TEST_CREDENTIALS);
 					try {
 						LogHelper.Info("Try to login from Test Credentials.");
-						LoginResult loginResult = Context.FileWatcherProvider.DoLogin(maxRetry: 1);
+						LoginResult loginResult = Context.FileWatcherProvider.DoLogin(retries: 1);
 						LogHelper.Info("After try to login from Test Credentials.");
 						nm.Success = loginResult.Success;
 						nm.ErrorMessage = loginResult.Details;

@@ -686,7 +686,7 @@ namespace WELRAREX
                             else if (folder.AutoSync && folder.FolderIncludeSub)
                             {
                                 /*Folder is managed but ini file doesn't exist, and there is now a new file because there were no supported files before. Need to create the ini file*/
-                                cfg = SyncFileConfig.WriteIniFromSyncLocation(directory, true);
+                                cfg = SyncFileConfig.WriteIniFromSyncLocation(directory, true, null);
                             }
                             else
                             {

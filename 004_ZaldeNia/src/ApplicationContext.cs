@@ -4,6 +4,7 @@ using DotNetUtils;
 using WELRAREX;
 using WELRAREX.Models;
 using DRCommon;
+using RestSharp;
 
 
 namespace ZaldeNia

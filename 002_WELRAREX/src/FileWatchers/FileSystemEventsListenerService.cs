@@ -130,8 +130,8 @@ namespace WELRAREX.FileWatchers
                         if (f.FolderIncludeSub)
                         {
                             LogHelper.Info("Root folder -> auto sync, getting full directories list. Please wait...");
-                            // The final true asks for directories rather than files; Excel
-                            // wildcards are passed so special Excel folders are included.
+                            // The final true asks for directories rather than files: those
+                            // that hold a file matching the Excel wildcards.
                             dirsPathsToUpdate.AddRange(DirectoryUtils.GetFilesOrDirsRecursive(f.FolderPath, DirectoryUtils.WILDCARD, f.IncludeRegEx, f.ExcludeRegEx, true,
                                 ExcelUtils.EXCEL_EXT_WILDCARDS, true, null, true)); //only folders (special excel folders included, but will exclude files down below)
                         }

@@ -202,7 +202,7 @@ namespace WELRAREX.FileWatchers
 			}
 
 			List<SyncLocation> filesSync = new List<SyncLocation>();
-			RestClient client = AppContext.RestClient;
+			IRestClient client = AppContext.RestClient;
 			RestRequest request = new RestRequest(AppContext.Urls.SyncServicePolling, Method.POST);
 			request.AddParameter(Utils.APPLICATION_JSON, new JavaScriptSerializer().Serialize(new
 			{
@@ -365,7 +365,7 @@ namespace WELRAREX.FileWatchers
 
 		/// <summary>
 		/// Rewrites every settings file under dir whose stored Directory differs (case-insensitive)
-		/// from its actual folder. The file named by DrIniFile is excluded. A failure on one file
+		/// from its actual folder. Only files named by DrIniFile are read. A failure on one file
 		/// is logged and sets the result to false but the scan continues.
 		/// </summary>
 		public bool ReplaceConfigFilesPathsRecursive(string dir)

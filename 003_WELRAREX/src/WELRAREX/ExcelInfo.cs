@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using WELRAREX.Interfaces;
-using VallaTra;
+using DRCommon;
 
 namespace WELRAREX
 {

@@ -8,11 +8,6 @@ using LormeVio.Models;
 namespace WELRAREX.Interfaces
 {
     /// <summary>
-    /// Reports a single file's server link state to the status bar icon.
-    /// </summary>
-    public delegate void FileReportEventHandler(object sender, FileSystemEventArgs e);
-
-    /// <summary>
     /// Watches managed folders, polls the server and keeps the local file maps in step with it.
     /// </summary>
     public interface IFileWatcherProvider

@@ -2,11 +2,6 @@ using WELRAREX.PipeModels;
 
 namespace WELRAREX.Interfaces
 {
-    /// <summary>
-    /// Raised after a message is handled, with whether handling succeeded.
-    /// </summary>
-    public delegate void AfterMessage(NotifyMessage m, object sender, bool success);
-
     public interface IMessageHandler
     {
         /// <summary>

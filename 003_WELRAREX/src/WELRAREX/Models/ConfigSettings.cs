@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
-using VallaTra;
+using DRCommon;
 using Newtonsoft.Json;
 
 namespace WELRAREX.Models

@@ -33,7 +33,23 @@ namespace WELRAREX.Models
         [EnumMember(Value = "DirectoryNotFound")]
         DirectoryNotFound = 12,
         [EnumMember(Value = "UnknownFolderId")]
-        UnknownFolderId = 13
+        UnknownFolderId = 13,
+        [EnumMember(Value = "AlreadySynced")]
+        AlreadySynced,
+        [EnumMember(Value = "DriveNotOnline")]
+        DriveNotOnline,
+        [EnumMember(Value = "DuplicateFile")]
+        DuplicateFile,
+        [EnumMember(Value = "FailOrCancel")]
+        FailOrCancel,
+        [EnumMember(Value = "MissingFolderId")]
+        MissingFolderId,
+        [EnumMember(Value = "PermissionDenied")]
+        PermissionDenied,
+        [EnumMember(Value = "SyncingFile")]
+        SyncingFile,
+        [EnumMember(Value = "URLNotFound")]
+        URLNotFound
     }
 
     /// <summary>
@@ -56,6 +72,24 @@ namespace WELRAREX.Models
         [EnumMember(Value = "CompareVersions")]
         CompareVersions,
         [EnumMember(Value = "FinishedNoSync")]
-        FinishedNoSync
+        FinishedNoSync,
+        [EnumMember(Value = "Completed")]
+        Completed,
+        [EnumMember(Value = "Conflict")]
+        Conflict,
+        [EnumMember(Value = "Created")]
+        Created,
+        [EnumMember(Value = "DocumentStatusCheckStarted")]
+        DocumentStatusCheckStarted,
+        [EnumMember(Value = "DocumentStatusCheckSuccess")]
+        DocumentStatusCheckSuccess,
+        [EnumMember(Value = "Idle")]
+        Idle,
+        [EnumMember(Value = "InitSyncStarted")]
+        InitSyncStarted,
+        [EnumMember(Value = "SyncEnded")]
+        SyncEnded,
+        [EnumMember(Value = "SyncStarted")]
+        SyncStarted
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DotNetUtils.Interfaces;
 using WELRAREX.Interfaces;
-using VallaTra;
+using DRCommon;
 
 namespace WELRAREX.Models
 {

@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using AutoMapper;
 using DotNetUtils;
-using VallaTra;
+using DRCommon;
 using Newtonsoft.Json;
 using RestSharp;
 

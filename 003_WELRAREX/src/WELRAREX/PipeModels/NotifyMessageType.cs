@@ -9,80 +9,106 @@ namespace WELRAREX.PipeModels
     public enum NotifyMessageType
     {
         [EnumMember(Value = "Indexing")]
-        indexing,
+        AddFolderProcess,
         [EnumMember(Value = "Syncing")]
-        syncing,
+        SyncingFile,
         [EnumMember(Value = "TestDirs")]
-        testDirs,
+        TEST_FOLDERS,
         [EnumMember(Value = "TestDirsReply")]
-        testDirsReply,
+        RET_TEST_FOLDERS,
         [EnumMember(Value = "LastServerDirectoryUpdate")]
-        lastServerDirectoryUpdate,
+        GET_LAST_DATE_MAIN,
         [EnumMember(Value = "LastServerDirectoryUpdateReply")]
-        lastServerDirectoryUpdateReply,
+        RET_LAST_DATE_MAIN,
         [EnumMember(Value = "LastFileUpload")]
-        lastFileUpload,
+        GET_LAST_DATE_MD5,
         [EnumMember(Value = "LastFileUploadReply")]
-        lastFileUploadReply,
+        RET_LAST_DATE_MD5,
         /// <summary>
         /// Explicitly 10, leaving 8 and 9 unused; all later members count up from here, so
         /// inserting a member above shifts their numbers.
         /// </summary>
         [EnumMember(Value = "TestService")]
-        testService = 10,
+        TEST_CONNECT = 10,
         [EnumMember(Value = "Login")]
-        login,
+        GET_LOGIN,
         [EnumMember(Value = "LogOut")]
-        logOut,
+        GET_LOGOUT,
         [EnumMember(Value = "LoginReply")]
-        loginReply,
+        RET_GET_LOGIN,
         [EnumMember(Value = "LogOutReply")]
-        logOutReply,
+        RET_GET_LOGOUT,
         [EnumMember(Value = "Shutdown")]
-        shutDown,
+        APP_CLOSING,
         [EnumMember(Value = "SyncCompleted")]
-        syncCompleted,
+        FileSynced,
         [EnumMember(Value = "FileConnected")]
-        fileConnected,
+        NOTIFY_FILE_ADDED,
         [EnumMember(Value = "FileDisconnected")]
-        fileDisconnected,
+        NOTIFY_FILE_REMOVED,
         [EnumMember(Value = "Idle")]
-        idle,
+        FinishedSyncing,
         [EnumMember(Value = "ManagedFilesList")]
-        managedFilesList,
+        GET_FILES_MANAGED,
         [EnumMember(Value = "ManagedFilesListReply")]
-        managedFilesListReply,
+        RET_FILES_MANAGED,
         [EnumMember(Value = "FileAddedLocally")]
-        fileAddedLocally,
+        FILE_ADDED,
         [EnumMember(Value = "FileRemovedLocally")]
-        fileRemovedLocally,
+        FILE_REMOVED,
         [EnumMember(Value = "FileDisconnectedFromServer")]
-        fileDisconnectedFromServer,
+        FilesDisconnectedFromServer,
         [EnumMember(Value = "FileConnectedFromServer")]
-        fileConnectedFromServer,
+        FilesConnectedToServer,
         [EnumMember(Value = "Tick")]
         tick,
         [EnumMember(Value = "UserData")]
-        userData,
+        GET_USER_DATA,
         [EnumMember(Value = "UserDataReply")]
-        userDataReply,
+        RET_USER_DATA,
         [EnumMember(Value = "ExplorerWindowOpened")]
         explorerWindowOpened,
         [EnumMember(Value = "TestCredentials")]
-        testCredentials,
+        TEST_CREDENTIALS,
         [EnumMember(Value = "TestCredentialsReply")]
-        testCredentialsReply,
+        RET_TEST_CREDENTIALS,
         [EnumMember(Value = "TestDomainAndHealth")]
-        testDomainAndHealth,
+        TEST_DOMAIN_HEALTH,
         [EnumMember(Value = "TestDomainAndHealthReply")]
-        testDomainAndHealthReply,
+        RET_DOMAIN_HEALTH_TEST,
         [EnumMember(Value = "TestFullDirs")]
-        testFullDirs,
+        TEST_FOLDERS_RECURS,
         [EnumMember(Value = "TestFullDirsReply")]
-        testFullDirsReply,
+        RET_TEST_FOLDERS_RECURS,
         [EnumMember(Value = "StartingUp")]
-        startingUp,
+        INITIALIZING,
         [EnumMember(Value = "ForcePolling")]
-        forcePolling
+        forcePolling,
+        [EnumMember(Value = "REFLECT_FILES_MANAGED")]
+        REFLECT_FILES_MANAGED,
+        [EnumMember(Value = "InitReceived")]
+        InitReceived,
+        [EnumMember(Value = "RefreshTasks")]
+        RefreshTasks,
+        [EnumMember(Value = "RefreshMyCloudTree")]
+        RefreshMyCloudTree,
+        [EnumMember(Value = "ChangeQuotaPath")]
+        ChangeQuotaPath,
+        [EnumMember(Value = "RESTART_ALL_WATCHERS")]
+        RESTART_ALL_WATCHERS,
+        [EnumMember(Value = "OnRootFolder")]
+        OnRootFolder,
+        [EnumMember(Value = "FileAddedInExcel")]
+        FileAddedInExcel,
+        [EnumMember(Value = "FileRemovedFromExcel")]
+        FileRemovedFromExcel,
+        // Names the Excel add-in uses for the same messages.
+        GetManagedFilesList = GET_FILES_MANAGED,
+        UpdateManagedFiles = RET_FILES_MANAGED,
+        GetUserData = GET_USER_DATA,
+        UserData = RET_USER_DATA,
+        FileAddedOnline = FilesConnectedToServer,
+        FileRemovedOnline = FilesDisconnectedFromServer,
+        Logout = GET_LOGOUT
     }
 }

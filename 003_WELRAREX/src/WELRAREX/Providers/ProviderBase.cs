@@ -1,6 +1,6 @@
 using DotNetUtils;
 using WELRAREX.Interfaces;
-using VallaTra;
+using DRCommon;
 
 namespace WELRAREX.Providers
 {

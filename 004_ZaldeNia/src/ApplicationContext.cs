@@ -30,6 +30,10 @@ namespace ZaldeNia
         /// </summary>
         public override string PipeName => "drsyncpipe1_" + MachineKeyOld;
         public override string AppStoragePath => System.IO.Path.Combine(DirectoryUtils.CurrentUserFolderPath(), ApplicationName);
+        /// <summary>
+        /// The account type of a premium (enterprise) user.
+        /// </summary>
+        public string LicenseEnterprise => "enterprise";
 
         public override bool Init(ConfigSettings configSettings)
         {

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using StubServer;
+using WELRAREX.Models;
+using WELRAREX.Providers;
 using Xunit;
 using ZaldeNia;
 
@@ -23,6 +26,41 @@ namespace BackEnd.Tests
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewTempDir());
             return new ApplicationContext();
+        }
+
+        public static StubSyncServer StartServer()
+        {
+            var server = new StubSyncServer(StubSyncServer.FreePort(), new[] { "s1" }) { Output = TextWriter.Null };
+            server.Start();
+            return server;
+        }
+
+        public static ConfigSettings Login(StubSyncServer server, string session = "s1")
+        {
+            return new ConfigSettings { ServerUrl = server.Url, SessionId = session, CsrfToken = "csrf", AccountType = "enterprise" };
+        }
+
+        /// <summary>
+        /// A context initialised with settings pointing at the stub server, as the app sets it up.
+        /// </summary>
+        public static ApplicationContext LoggedInContext(StubSyncServer server, string session = "s1")
+        {
+            var ctx = NewContext();
+            ctx.Init(Login(server, session));
+            ctx.ExcelDataProvidersObject = new ExcelProvider();
+            return ctx;
+        }
+
+        /// <summary>
+        /// A folder with its ini file, and a spreadsheet in it.
+        /// </summary>
+        public static string Spreadsheet(bool autoSync, string name = "book.xlsx", string content = "v1")
+        {
+            var dir = NewTempDir();
+            SyncFileConfig.WriteIniFromSyncLocation(dir, autoSync, null);
+            var file = Path.Combine(dir, name);
+            File.WriteAllText(file, content);
+            return file;
         }
     }
 }

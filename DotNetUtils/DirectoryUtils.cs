@@ -127,7 +127,8 @@ namespace DotNetUtils
         /// null it returns every folder, dir included. With it given (file names or wildcards) it
         /// returns the files that match one of them, or, when dirsOnly, the folders that hold such
         /// a file. When applyRegEx is set, includeRegEx must and excludeRegEx must not match the
-        /// full path of a returned entry. Folders that can't be read go to errors when given.
+        /// full path of a returned entry. Folders that can't be read are left out and go to errors
+        /// when given.
         /// </summary>
         public static List<string> GetFilesOrDirsRecursive(this string dir, string wildcard, string includeRegEx = null, string excludeRegEx = null,
             bool applyRegEx = true, List<string> excludeFiles = null, bool recursive = true, List<string> errors = null, bool dirsOnly = false)
@@ -140,6 +141,7 @@ namespace DotNetUtils
                 var current = dirs.Dequeue();
                 try
                 {
+                    var subs = Directory.GetDirectories(current, wildcard);
                     if (excludeFiles == null)
                     {
                         AddIfMatches(res, current, applyRegEx, includeRegEx, excludeRegEx);
@@ -159,7 +161,7 @@ namespace DotNetUtils
                     }
                     if (recursive)
                     {
-                        foreach (var sub in Directory.GetDirectories(current, wildcard))
+                        foreach (var sub in subs)
                         {
                             dirs.Enqueue(sub);
                         }

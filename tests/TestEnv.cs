@@ -22,10 +22,25 @@ namespace BackEnd.Tests
             return dir;
         }
 
-        public static ApplicationContext NewContext()
+        static TestEnv()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewTempDir());
+        }
+
+        /// <summary>
+        /// Per-user storage and the working folder (Settings.xml, FolderSettings.xml) in new temp
+        /// folders.
+        /// </summary>
+        public static T NewContext<T>() where T : ApplicationContext, new()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewTempDir());
-            return new ApplicationContext();
+            Environment.CurrentDirectory = NewTempDir();
+            return new T();
+        }
+
+        public static ApplicationContext NewContext()
+        {
+            return NewContext<ApplicationContext>();
         }
 
         public static StubSyncServer StartServer()

@@ -47,6 +47,15 @@ namespace ZaldeNia
         }
 
         /// <summary>
+        /// The settings CommitConfigFile stored last, or null when there are none.
+        /// </summary>
+        public ConfigSettings ReadConfigFile()
+        {
+            var content = new EncryptedConfig().Read(System.IO.Path.Combine(WorkingDir, ConfigFileName), ConfigFileNamePassword);
+            return content == null ? null : content.DeserializeObject<ConfigSettings>();
+        }
+
+        /// <summary>
         /// Cookies are added only for a non-blank token or session ID, so an empty collection is
         /// returned before login.
         /// </summary>

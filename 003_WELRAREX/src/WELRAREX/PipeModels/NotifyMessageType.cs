@@ -106,6 +106,8 @@ namespace WELRAREX.PipeModels
         GetManagedFilesList = GET_FILES_MANAGED,
         UpdateManagedFiles = RET_FILES_MANAGED,
         GetUserData = GET_USER_DATA,
+        // Its own EnumMember keeps it apart from "UserData", the wire name of GET_USER_DATA.
+        [EnumMember(Value = "AddinUserData")]
         UserData = RET_USER_DATA,
         FileAddedOnline = FilesConnectedToServer,
         FileRemovedOnline = FilesDisconnectedFromServer,

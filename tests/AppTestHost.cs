@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.IO.Pipes;
+using System.Threading;
+using DRCommon;
+using WELRAREX.Models;
+using WELRAREX.PipeModels;
+using Xunit;
+using ZaldeNia;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// The app's context on a pipe name of the test's own.
+    /// </summary>
+    public class TestAppContext : ApplicationContext
+    {
+        private readonly string _pipeName = "backend-test-" + Guid.NewGuid().ToString("N");
+
+        public override string PipeName => _pipeName;
+    }
+
+    /// <summary>
+    /// The app's own start class, stoppable from a test.
+    /// </summary>
+    public class TestApp : SyncAppService, IDisposable
+    {
+        public TestApp(TestAppContext context, bool agentMode = false) : base(context, agentMode)
+        {
+        }
+
+        public void Dispose()
+        {
+            OnStop();
+        }
+    }
+
+    /// <summary>
+    /// A client on the app's pipe: frames with StreamString, collects what the app sends.
+    /// </summary>
+    public class PipeTestClient : IDisposable
+    {
+        private readonly NamedPipeClientStream _pipe;
+        private readonly BlockingCollection<NotifyMessage> _received = new BlockingCollection<NotifyMessage>();
+
+        public PipeTestClient(string pipeName)
+        {
+            _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
+            _pipe.Connect(5000);
+            new Thread(() =>
+            {
+                var ss = new StreamString(_pipe);
+                try
+                {
+                    while (true) _received.Add(ss.ReadString().DeserializeJSON<NotifyMessage>());
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Send(NotifyMessageType type, string data = null)
+        {
+            new StreamString(_pipe).WriteString(NotifyMessage.Create("id", type, data).SerializeJSON());
+        }
+
+        /// <summary>
+        /// The next message of that type, skipping others.
+        /// </summary>
+        public NotifyMessage Expect(NotifyMessageType type, int timeoutMs = 20000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (_received.TryTake(out var m, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
+            {
+                if (m != null && m.MessageType == type) return m;
+            }
+            throw new TimeoutException("no " + type);
+        }
+
+        public NotifyMessage Ask(NotifyMessageType type, NotifyMessageType reply, string data = null)
+        {
+            Send(type, data);
+            return Expect(reply);
+        }
+
+        public void Dispose()
+        {
+            _pipe.Dispose();
+        }
+    }
+}

@@ -25,6 +25,8 @@ namespace BackEnd.Tests
         static TestEnv()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewTempDir());
+            // Several apps with their timers and waiting retries share this process.
+            System.Threading.ThreadPool.SetMinThreads(100, 100);
         }
 
         /// <summary>
@@ -41,6 +43,16 @@ namespace BackEnd.Tests
         public static ApplicationContext NewContext()
         {
             return NewContext<ApplicationContext>();
+        }
+
+        public static void WaitUntil(Func<bool> condition, int seconds = 20)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "condition not met in time");
+                System.Threading.Thread.Sleep(200);
+            }
         }
 
         public static StubSyncServer StartServer()

@@ -65,7 +65,7 @@ namespace WELRAREX.Models
         {
             get
             {
-                return Result == SyncResult.NotModified || Result == SyncResult.Success;
+                return Result == SyncResult.NotModified || Result == SyncResult.Success || Result == SyncResult.AlreadySynced;
             }
         }
         public bool IsCompletedOrNotRelevant

@@ -79,6 +79,12 @@ namespace BackEnd.Tests
             other.Expect(NotifyMessageType.Logout);
             Assert.Null(ctx.ConfigSettings);
             Assert.False(File.Exists(stored));
+
+            // Logging to the server works again after a new login.
+            Assert.True(client.Ask(NotifyMessageType.GET_LOGIN, NotifyMessageType.RET_GET_LOGIN, LoginJson()).Success);
+            ctx.LogsManager.Add(new ServerLog { action = ServerLogs.ERROR_LOG, text = "after login" });
+            Assert.True(ctx.LogsManager.Flush());
+            Assert.Contains(_server.State.GetLogs(), l => l.text == "after login");
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace BackEnd.Tests
         {
         }
 
-        public void Dispose()
+        public new void Dispose()
         {
             OnStop();
         }

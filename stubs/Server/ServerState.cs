@@ -262,42 +262,6 @@ namespace StubServer
             }
         }
 
-        public StubVersion AddVersion(int documentId, byte[] bytes)
-        {
-            lock (Sync)
-            {
-                var doc = Documents.FirstOrDefault(d => d.id == documentId);
-                var v = doc == null ? null : NewVersion(doc, bytes);
-                Save();
-                return v;
-            }
-        }
-
-        /// <summary>Archives (true) or restores a document; the next poll reports it.</summary>
-        public bool SetArchived(int documentId, bool archived = true)
-        {
-            lock (Sync)
-            {
-                var doc = Documents.FirstOrDefault(d => d.id == documentId);
-                if (doc == null)
-                {
-                    return false;
-                }
-                doc.archived = archived;
-                doc.stamp = NewStamp();
-                Save();
-                return true;
-            }
-        }
-
-        public T Read<T>(Func<ServerState, T> read)
-        {
-            lock (Sync)
-            {
-                return read(this);
-            }
-        }
-
         /// <summary>Deep copies, so the caller may keep them while the server goes on.</summary>
         private static List<T> Copy<T>(List<T> list)
         {

@@ -12,30 +12,8 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-    public class AppStartTests : IDisposable
+    public class AppStartTests : AppTestBase
     {
-        private readonly StubSyncServer _server = TestEnv.StartServer();
-        private readonly List<IDisposable> _open = new List<IDisposable>();
-
-        public void Dispose()
-        {
-            _open.ForEach(o => o.Dispose());
-            _server.Stop();
-        }
-
-        private T Open<T>(T o) where T : IDisposable
-        {
-            _open.Add(o);
-            return o;
-        }
-
-        private TestApp Start(TestAppContext ctx, bool agentMode = false, ConfigSettings login = null)
-        {
-            var app = Open(new TestApp(ctx, agentMode));
-            app.DoStart(login);
-            return app;
-        }
-
         private string LoginJson(string serverUrl = null)
         {
             var login = TestEnv.Login(_server);

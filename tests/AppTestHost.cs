@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 using DRCommon;
+using StubServer;
 using WELRAREX.Models;
 using WELRAREX.PipeModels;
 using Xunit;
@@ -33,6 +35,34 @@ namespace BackEnd.Tests
         public new void Dispose()
         {
             OnStop();
+        }
+    }
+
+    /// <summary>
+    /// A stub server, and the apps and pipe clients a test opens, closed after the test.
+    /// </summary>
+    public abstract class AppTestBase : IDisposable
+    {
+        protected readonly StubSyncServer _server = TestEnv.StartServer();
+        private readonly List<IDisposable> _open = new List<IDisposable>();
+
+        public virtual void Dispose()
+        {
+            _open.ForEach(o => o.Dispose());
+            _server.Stop();
+        }
+
+        protected T Open<T>(T o) where T : IDisposable
+        {
+            _open.Add(o);
+            return o;
+        }
+
+        protected TestApp Start(TestAppContext ctx, bool agentMode = false, ConfigSettings login = null)
+        {
+            var app = Open(new TestApp(ctx, agentMode));
+            app.DoStart(login);
+            return app;
         }
     }
 

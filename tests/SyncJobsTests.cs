@@ -16,28 +16,22 @@ namespace BackEnd.Tests
     /// The app started as the user starts it, logged in to the stub server, with one watched
     /// AutoSync folder holding a.xlsx that the server already has.
     /// </summary>
-    public class SyncJobsTests : IDisposable
+    public class SyncJobsTests : AppTestBase
     {
-        private readonly StubSyncServer _server = TestEnv.StartServer();
-        private readonly List<IDisposable> _open = new List<IDisposable>();
         private TestAppContext _ctx;
         private PipeTestClient _client;
         private string _dir, _file, _folderId;
 
-        public void Dispose()
+        public override void Dispose()
         {
-            _open.ForEach(o => o.Dispose());
-            _server.Stop();
+            base.Dispose();
             Environment.SetEnvironmentVariable("SHELL_WINDOWS_FILE", null);
         }
 
         private void StartApp(bool agentMode = false)
         {
-            var app = new TestApp(_ctx, agentMode);
-            _open.Add(app);
-            app.DoStart(TestEnv.Login(_server));
-            _client = new PipeTestClient(_ctx.PipeName);
-            _open.Add(_client);
+            Start(_ctx, agentMode, TestEnv.Login(_server));
+            _client = Open(new PipeTestClient(_ctx.PipeName));
         }
 
         private void StartWithWatchedFolder()

@@ -62,7 +62,7 @@ namespace BackEnd.Tests
             Assert.True(Until(() => MenuIs(true, _book)), "connects again");
 
             _app.LoggedOut = true;
-            _app.Send(NotifyMessageType.Logout, "");
+            _app.Send(NotifyMessageType.GET_LOGOUT, "");
             Assert.True(Until(() => MenuIs(false, _book)));
 
             _addIn.OnShutdown();

@@ -54,7 +54,8 @@ namespace BackEnd.Tests
             Assert.Equal("I am ok", client.Ask(NotifyMessageType.TEST_CONNECT, NotifyMessageType.TEST_CONNECT).Data);
 
             Assert.True(client.Ask(NotifyMessageType.GET_LOGOUT, NotifyMessageType.RET_GET_LOGOUT).Success);
-            other.Expect(NotifyMessageType.Logout);
+            other.Expect(NotifyMessageType.GET_LOGOUT);
+            Assert.Equal("LogOut", other.LastWireType);
             Assert.Null(ctx.ConfigSettings);
             Assert.False(File.Exists(stored));
 
@@ -155,7 +156,7 @@ namespace BackEnd.Tests
             var client = Open(new PipeTestClient(ctx.PipeName));
 
             client.Send(NotifyMessageType.APP_CLOSING);
-            client.Expect(NotifyMessageType.Logout);
+            client.Expect(NotifyMessageType.GET_LOGOUT);
             Assert.Null(ctx.ConfigSettings);
             Assert.Null(ctx.ReadConfigFile());
         }

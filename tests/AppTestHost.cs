@@ -72,7 +72,12 @@ namespace BackEnd.Tests
     public class PipeTestClient : IDisposable
     {
         private readonly NamedPipeClientStream _pipe;
-        private readonly BlockingCollection<NotifyMessage> _received = new BlockingCollection<NotifyMessage>();
+        private readonly BlockingCollection<string> _received = new BlockingCollection<string>();
+
+        /// <summary>
+        /// The MessageType as written on the pipe for the last message Expect returned.
+        /// </summary>
+        public string LastWireType { get; private set; }
 
         public PipeTestClient(string pipeName)
         {
@@ -83,7 +88,7 @@ namespace BackEnd.Tests
                 var ss = new StreamString(_pipe);
                 try
                 {
-                    while (true) _received.Add(ss.ReadString().DeserializeJSON<NotifyMessage>());
+                    while (true) _received.Add(ss.ReadString());
                 }
                 catch (Exception)
                 {
@@ -102,9 +107,12 @@ namespace BackEnd.Tests
         public NotifyMessage Expect(NotifyMessageType type, int timeoutMs = 20000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (_received.TryTake(out var m, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
+            while (_received.TryTake(out var raw, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
             {
-                if (m != null && m.MessageType == type) return m;
+                var m = raw.DeserializeJSON<NotifyMessage>();
+                if (m == null || m.MessageType != type) continue;
+                LastWireType = (string)Newtonsoft.Json.Linq.JObject.Parse(raw)["MessageType"];
+                return m;
             }
             throw new TimeoutException("no " + type);
         }

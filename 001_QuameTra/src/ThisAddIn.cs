@@ -256,7 +256,7 @@ namespace QuameTra {
 
 				//Only in case didn't get any managed files, request data from service
 				if (!_gotFilesData)
-					RequestData(NotifyMessageType.GetManagedFilesList);
+					RequestData(NotifyMessageType.GET_FILES_MANAGED);
 				#endregion
 			}
 			catch (Exception ex) {
@@ -265,7 +265,7 @@ namespace QuameTra {
 
 			try {
 				if (!_gotUserData)
-					RequestData(NotifyMessageType.GetUserData);
+					RequestData(NotifyMessageType.GET_USER_DATA);
 
 			} catch (Exception ex) {
 				ex.LogExceptionWarn("Fail to request userData:");
@@ -351,15 +351,15 @@ namespace QuameTra {
 					return;
 
 				switch (nm.MessageType) {
-					case NotifyMessageType.UpdateManagedFiles:
+					case NotifyMessageType.RET_FILES_MANAGED:
 						OnUpdateManagedFiles(nm.Data);
 						break;
 
-					case NotifyMessageType.FileAddedOnline:
+					case NotifyMessageType.FilesConnectedToServer:
 						OnAddFileFromServer(nm.Data);
 						break;
 
-					case NotifyMessageType.FileRemovedOnline:
+					case NotifyMessageType.FilesDisconnectedFromServer:
 						OnRemoveFileFromServer(nm.Data);
 						break;
 
@@ -371,17 +371,17 @@ namespace QuameTra {
 						OnRemoveFileLocally(nm.Data);
 						break;
 
-					case NotifyMessageType.UserData:
+					case NotifyMessageType.RET_USER_DATA:
 						OnGotUserData(nm.Data);
 						break;
 
-					case NotifyMessageType.Logout:
+					case NotifyMessageType.GET_LOGOUT:
 						OnLogout();
 						break;
                     
 					//Post only messages to service - ignored here
-					case NotifyMessageType.GetManagedFilesList:
-					case NotifyMessageType.GetUserData:
+					case NotifyMessageType.GET_FILES_MANAGED:
+					case NotifyMessageType.GET_USER_DATA:
 						break;
 				}
 			}

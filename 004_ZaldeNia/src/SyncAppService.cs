@@ -63,7 +63,7 @@ namespace ZaldeNia
             {
                 AppContext.ClearCredentials();
                 File.Delete(Path.Combine(AppContext.WorkingDir, AppContext.ConfigFileName));
-                SendMessage(NotifyMessage.Create(Guid.NewGuid().ToString(), NotifyMessageType.Logout));
+                SendMessage(NotifyMessage.Create(Guid.NewGuid().ToString(), NotifyMessageType.GET_LOGOUT));
                 return true;
             }
             AppContext.UpdateHttpAuth(configSettings);

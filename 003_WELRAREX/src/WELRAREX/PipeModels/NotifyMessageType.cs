@@ -101,16 +101,6 @@ namespace WELRAREX.PipeModels
         [EnumMember(Value = "FileAddedInExcel")]
         FileAddedInExcel,
         [EnumMember(Value = "FileRemovedFromExcel")]
-        FileRemovedFromExcel,
-        // Names the Excel add-in uses for the same messages.
-        GetManagedFilesList = GET_FILES_MANAGED,
-        UpdateManagedFiles = RET_FILES_MANAGED,
-        GetUserData = GET_USER_DATA,
-        // Its own EnumMember keeps it apart from "UserData", the wire name of GET_USER_DATA.
-        [EnumMember(Value = "AddinUserData")]
-        UserData = RET_USER_DATA,
-        FileAddedOnline = FilesConnectedToServer,
-        FileRemovedOnline = FilesDisconnectedFromServer,
-        Logout = GET_LOGOUT
+        FileRemovedFromExcel
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using DRCommon;
 using DRCommon.Pipes;
+using Microsoft.Office.Core;
 using WELRAREX.Models;
 using ZaldeNia;
 
@@ -31,6 +33,7 @@ namespace QuameTra {
 		private ConcurrentDictionary<string, SyncLocation> _allManagedFiles = new ConcurrentDictionary<string, SyncLocation>();
 		private bool _gotFilesData;
 		private bool _isPipeConnecting;
+		private readonly List<CommandBarButton> _menuButtons = new List<CommandBarButton>();
 
 		private void ThisAddIn_Startup(object sender, EventArgs e) {
 			InitLog();

@@ -40,6 +40,7 @@ namespace QuameTra {
 
 		private void ResetCellMenu() {
 			GetCellContextMenu().Reset();
+			_menuButtons.Clear();
 		}
 
 		private void Application_SheetBeforeRightClick(object Sh, Microsoft.Office.Interop.Excel.Range Target, ref bool Cancel) {
@@ -59,6 +60,8 @@ namespace QuameTra {
 			button.Caption = caption;
 			button.Enabled = enable;
 			button.Click += handler;
+			// held while the menu shows it, so that the button and its Click handler are not collected
+			_menuButtons.Add(button);
 		}
 
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using DRCommon;
+using LormeVio.DB;
 using StubServer;
 using WELRAREX.FileWatchers;
 using WELRAREX.Models;
@@ -74,6 +75,19 @@ namespace BackEnd.Tests
             {
             }
             Assert.Equal(2, _ctx.FileWatcherProvider.ManagedFiles.Count);
+
+            // An archived document leaves the managed and the watched files.
+            lock (_server.State.Sync)
+            {
+                var b = _server.State.Documents.Single(d => d.filename == "b.xlsx");
+                b.archived = true;
+                b.stamp = _server.State.NewStamp();
+            }
+            _client.Send(NotifyMessageType.RefreshTasks);
+            Assert.Contains("b.xlsx", _client.Expect(NotifyMessageType.FilesDisconnectedFromServer).Data);
+            Assert.Equal("FileDisconnectedFromServer", _client.LastWireType);
+            TestEnv.WaitUntil(() => _ctx.FileWatcherProvider.Files.Count == 1);
+            Assert.Equal(_file, _ctx.FileWatcherProvider.Files.Single().FilePath);
         }
 
         [Fact]
@@ -140,11 +154,20 @@ namespace BackEnd.Tests
             TestEnv.WaitUntil(() => Document("c.xlsx") != null);
             TestEnv.WaitUntil(() => _ctx.FilesDao.GetFileByPath(_file) == null);
 
+            _ctx.FilesDao.AddOrUpdate(new DBFile { Path = Path.Combine(sub, "s.xlsx"), FolderId = subId });
             var moved = Path.Combine(_dir, "moved");
             Directory.Move(sub, moved);
             RaiseRenamed(sub, moved);
             TestEnv.WaitUntil(() => _server.State.GetLocations().Any(l => l.uuid == subId && l.path == moved));
             Assert.Equal(moved, SyncFileConfig.GetConfig(moved).Directory);
+            TestEnv.WaitUntil(() => _ctx.FilesDao.GetFileByPath(Path.Combine(sub, "s.xlsx")) == null);
+
+            // A folder beside the watched one, whose name begins with its name, is not managed.
+            var sibling = Directory.CreateDirectory(_dir + "-other").FullName;
+            SyncFileConfig.WriteIniFromSyncLocation(sibling, true, null);
+            Directory.Move(sibling, _dir + "-moved");
+            Assert.False(_ctx.FileWatcherProvider.RenameFolder(sibling, _dir + "-moved"));
+            Assert.DoesNotContain(_server.State.GetLocations(), l => l.path == _dir + "-moved");
         }
 
         [Fact]
@@ -159,6 +182,34 @@ namespace BackEnd.Tests
             TestEnv.WaitUntil(() => _ctx.FileWatcherProvider.ServerPollingIntervalMilli == 3000, 10);
             File.WriteAllText(windows, TestEnv.NewTempDir() + "\n");
             TestEnv.WaitUntil(() => _ctx.FileWatcherProvider.ServerPollingIntervalMilli == 60000, 10);
+        }
+
+        [Fact]
+        public void An_ended_watcher_stops_polling_and_stops_sending_locations()
+        {
+            var requests = new StringWriter();
+            _server.Output = TextWriter.Synchronized(requests);
+            var watcher = new FileSystemEventsListenerApp { AppContext = TestEnv.LoggedInContext(_server), EnableDynamicPolling = false };
+            bool ended = false;
+            watcher.FileChangedPolling += (s, f) => ended = watcher.End(); // ended while a server poll runs
+            Assert.True(watcher.Init() && watcher.Start());
+            watcher.ServerPollingIntervalMilli = 100;
+            _server.State.AddDocument("f1", TestEnv.NewTempDir(), "a.xlsx", new byte[] { 1 });
+            Func<int> polls = () => requests.ToString().Split('\n').Count(l => l.Contains("sync_service_polling"));
+            TestEnv.WaitUntil(() => ended);
+            System.Threading.Thread.Sleep(300);
+            int count = polls();
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal(count, polls());
+
+            // A refused chunk of locations is given up once the watcher has ended.
+            var refused = new FileSystemEventsListenerApp { AppContext = TestEnv.LoggedInContext(_server, "expired") };
+            refused.End();
+            var locations = SetSyncLocations.NewObject("m");
+            locations.locations.Add(new SyncLocation { uuid = "u", path = TestEnv.NewTempDir() });
+            var send = System.Threading.Tasks.Task.Run(() => typeof(FileWatcherBase).GetMethod("UpdateServerWithLocations", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(refused, new object[] { locations }));
+            Assert.True(send.Wait(5000));
+            Assert.False((bool)send.Result);
         }
 
         [Fact]

@@ -392,6 +392,12 @@ namespace WELRAREX
                     AppContext.FileWatcherProvider.FileDeleted -= fileSWatch_Deleted;
                     AppContext.FileWatcherProvider.FileDisconnectedFromServer -= fileDisconnectedFromServer;
                     AppContext.FileWatcherProvider.FileConnectedFromServer -= fileConnectedFromServer;
+                    AppContext.FileWatcherProvider.FileChangedPolling -= fileSWatch_ChangedPolling;
+                    AppContext.FileWatcherProvider.FileConfigUpdatedFromServer -= fileConfigUpdatedFromServer;
+                }
+                if (AppContext?.MessageHandler != null)
+                {
+                    AppContext.MessageHandler.AfterMessageHandler -= MessageHandler_AfterMessageHandler;
                 }
 
                 // Setting this flag ends the sync loop after its current iteration; the thread
@@ -401,7 +407,7 @@ namespace WELRAREX
                 {
                     LogHelper.Info("Waiting for sync thread to exit");
                     // The sync thread gets 100 seconds to finish its current item before it is
-                    // aborted. A single upload can wait up to 15 minutes in StartSyncTask.
+                    // aborted. StartSyncTask waits for a single upload until it ends.
                     if (!_syncThread.Join(100000))
                     {
                         try
@@ -495,9 +501,10 @@ namespace WELRAREX
             {
                 SyncFile(r);
             }, r);
-            // The wait gives up after 15 minutes. AsyncState is the same request object r that was
-            // passed in, so the caller reads whatever result fields have been filled by then.
-            task.Wait(900000);
+            // The wait lasts until the sync ends, so the request is not finalized or queued again
+            // while the task still fills it. AsyncState is the same request object r that was
+            // passed in.
+            task.Wait();
 
             var ret = task.AsyncState as SyncItemRequest;
             LogHelper.Info(string.Format("File={0} task result={1} document={2} attempts={3}", ret.FilePath, ret.Result, ret.ResultDocumentId, ret.FailedAttempts));
@@ -589,7 +596,14 @@ namespace WELRAREX
             {
                 foreach (var r in filesList)
                 {
-                    this.AppContext.FilesDao.DeleteByLocationAndFile(r.FilePath, r.FolderId);
+                    try
+                    {
+                        this.AppContext.FilesDao.DeleteByLocationAndFile(r.FilePath, r.FolderId);
+                    }
+                    catch (Exception ex)
+                    {
+                        ex.LogExceptionError("Error UpdatingDB in fileDisconnectedFromServer " + r.FilePath);
+                    }
                 }
             }
             catch (Exception ex)

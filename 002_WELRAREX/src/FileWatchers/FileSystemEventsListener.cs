@@ -79,7 +79,7 @@ namespace WELRAREX.FileWatchers
             // not wait a full interval.
             OnUpdateFilesFromServerTimer(null, null);
             // AutoReset is off so that runs never overlap. Each handler restarts its own timer in
-            // its finally block.
+            // its finally block, unless End has run.
             _serverFilesSyncTimer.AutoReset = false;
             _serverFilesSyncTimer.Elapsed += OnUpdateFilesFromServerTimer;
             _serverFilesSyncTimer.Enabled = true;
@@ -325,15 +325,18 @@ namespace WELRAREX.FileWatchers
             //if some logic takes more time then Interval, avoid calling this event again
             try
             {
-                // The timer is turned off while the work runs and always turned back on, even
-                // after an exception.
+                // The timer is turned off while the work runs and turned back on, even after an
+                // exception, unless End has run.
                 _localFilesPollingTimer.Enabled = false;
                 TryPolling();
             }
             finally
             {
-                _localFilesPollingTimer.Enabled = true;
-                _localFilesPollingTimer.Start();
+                if (!_ended)
+                {
+                    _localFilesPollingTimer.Enabled = true;
+                    _localFilesPollingTimer.Start();
+                }
             }
 
         }
@@ -353,7 +356,7 @@ namespace WELRAREX.FileWatchers
                     return;//no internet or no login available
                 }
                 // The early returns above happen before this line, but the finally block still
-                // runs, so the timer keeps ticking while logged out or disabled.
+                // runs, so the timer keeps ticking while logged out or disabled, until End.
                 _serverFilesSyncTimer.Enabled = false;
                 List<string> filesToWatch = new List<string>();
 
@@ -369,8 +372,11 @@ namespace WELRAREX.FileWatchers
             }
             finally
             {
-                _serverFilesSyncTimer.Enabled = true;
-                _serverFilesSyncTimer.Start();
+                if (!_ended)
+                {
+                    _serverFilesSyncTimer.Enabled = true;
+                    _serverFilesSyncTimer.Start();
+                }
             }
 
         }

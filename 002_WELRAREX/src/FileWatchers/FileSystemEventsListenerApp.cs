@@ -107,8 +107,8 @@ namespace WELRAREX.FileWatchers
             try
             {
                 // The timer is switched off before waiting so that ticks cannot pile up while a
-                // slow shell scan runs. The finally block switches it back on, so the next check
-                // comes about 3 s after this one ends, not 3 s after it began.
+                // slow shell scan runs. The finally block switches it back on unless End has run,
+                // so the next check comes about 3 s after this one ends, not 3 s after it began.
                 _windowsExplorerDetectorTimer.Enabled = false;
                 // Elapsed runs on thread-pool threads, and the first call from Start runs on the
                 // caller's thread. The mutex keeps these checks from overlapping.
@@ -136,15 +136,14 @@ namespace WELRAREX.FileWatchers
             finally
             {
                 _windowsExplorerSyncMutex.ReleaseMutex();
-                _windowsExplorerDetectorTimer.Enabled = true;
+                _windowsExplorerDetectorTimer.Enabled = !_ended;
             }
         }
 
         protected override bool IsRelevantDir(string dir)
         {
-            // Matches when dir equals a folder path, or when dir contains a folder path anywhere
-            // in its text. Both checks ignore case.
-            return Folders.Any(b => b.FolderPath.CmpNoCase(dir) || dir.IndexOf(b.FolderPath, StringComparison.InvariantCultureIgnoreCase) > -1);
+            // Matches when dir equals a folder path, or lies under one. Both checks ignore case.
+            return Folders.Any(b => b.FolderPath.CmpNoCase(dir) || dir.StartsWith(b.FolderPath.DirectoryEnsureBackslash(), StringComparison.InvariantCultureIgnoreCase));
         }
 
         protected override bool InitFilesForShellExtension(ConcurrentBag<SyncLocation> syncLocations)

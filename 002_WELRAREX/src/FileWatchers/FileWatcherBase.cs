@@ -160,13 +160,18 @@ namespace WELRAREX.FileWatchers
 	    public bool EnableDynamicPolling { get; set; } = true;
 
         /// <summary>
-        /// Adds the sync files that are not watched yet to the watched files.
+        /// Adds the sync files that are not watched yet to the watched files, and drops watched
+        /// files that left the sync list.
         /// </summary>
         protected List<string> AddOrRemoveLocalFiles()
 		{
 			List<string> addedFiles = new List<string>();
 			lock (_allSyncFiles)
 			{
+				foreach (var fn in _files.Keys.Except(_allSyncFiles.Values.Select(s => s.FullPath), StringComparer.InvariantCultureIgnoreCase).ToList())
+				{
+					_files.TryRemove(fn, out _);
+				}
 				foreach (var s in _allSyncFiles.Values)
 				{
                     var fn = s.FullPath;
@@ -255,9 +260,9 @@ namespace WELRAREX.FileWatchers
 							else
 							{
 								SyncLocation sl;
-								// An archived entry only removes the key from the sync list; the
-								// matching entry in _files and the directory in _allDirectories
-								// stay.
+								// An archived entry removes the key from the sync list, and so
+								// its entry in _files below; the directory in _allDirectories
+								// stays.
 								if (!_allSyncFiles.TryRemove(file.GetKey(), out sl))
 								{
 									LogHelper.Warn($"Failed to remove the {file.filename} from all sync files");
@@ -268,8 +273,9 @@ namespace WELRAREX.FileWatchers
 								}
 							}
 						}
-						catch
+						catch (Exception e)
 						{
+							e.LogExceptionWarn("Sync list file " + file.filename);
 						}
 					}
 				}
@@ -293,8 +299,8 @@ namespace WELRAREX.FileWatchers
 
             if (syncDidSomething)
 			{
-				// Only adds watches for sync entries not yet in _files; entries removed above are
-				// not dropped from _files here.
+				// Adds watches for sync entries not yet in _files, and drops those of entries
+				// removed above.
 				var addFiles = AddOrRemoveLocalFiles();
 				addedFiles?.AddRange(addFiles);
 			}
@@ -463,7 +469,7 @@ namespace WELRAREX.FileWatchers
 		}
 
 		/// <summary>
-		/// Always returns false, even when both steps succeed.
+		/// Returns true when both steps succeed.
 		/// </summary>
 		public bool RenameFolder(string oldDirectory, string newDirectory)
 		{
@@ -482,7 +488,7 @@ namespace WELRAREX.FileWatchers
 			// Clears the sync lists and zeroes the stamps so the next poll fetches the full list
 			// under the new paths.
 			ResetUpdateList();
-			return false;
+			return true;
 		}
 
 		private void ResetUpdateList()
@@ -773,17 +779,17 @@ namespace WELRAREX.FileWatchers
 							return false;
 						}
 						// iteration only advances on success, so a failed chunk is resent by the
-						// retry; after retries run out the same chunk is tried again by the outer
-						// loop.
+						// retry.
 						iteration++;
 						return true;
 					}, DateUtils.Seconds10, 5, idx => !_ended);
 
-					// A chunk that failed all retries is reported to the server log, and the loop
-					// repeats it while iteration is unchanged.
+					// A chunk that failed all retries, or was stopped by End, is reported to the
+					// server log and ends the sending.
 					if (!afterSendToServerSucc)
 					{
 						AppContext.LogsManager?.Add(new ServerLog { action = ServerLogs.ERROR_LOG, text = $"/api/documents/locations error. (POST). code={httpResponseCode}" });
+						return false;
 					}
 				}
 

@@ -106,7 +106,7 @@ namespace WELRAREX.Syncers
             LastHttpStatusCode = response.StatusCode;            
             try
             {
-
+                _document = null;
                 if (!string.IsNullOrWhiteSpace(response.Content))
                 {
                     // The body is HTML-decoded before the JSON is parsed. A body that does not

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
 using LormeVio.DB;
 using WELRAREX.DB;
@@ -38,6 +39,7 @@ namespace BackEnd.Tests
             dao.AddOrUpdate(Row("/d/b/one.xlsx", "fb", 1));
             dao.AddOrUpdate(Row("/d/b/two.xlsx", "fb", 2));
             dao.AddOrUpdate(Row("/d/c/two.xlsx", "fc", 3));
+            dao.AddOrUpdate(Row("/d/c/atwo.xlsx", "fc", 4));
             Assert.True(dao.Delete("/d/a/book.xlsx"));
             Assert.False(dao.Delete("/d/a/book.xlsx"));
             Assert.Null(dao.GetFileByPath("/d/a/book.xlsx"));
@@ -46,10 +48,26 @@ namespace BackEnd.Tests
             Assert.True(dao.DeleteByLocationAndFile("two.xlsx", "fc"));
             Assert.NotNull(dao.GetFileByPath("/d/b/two.xlsx"));
             Assert.Null(dao.GetFileByPath("/d/c/two.xlsx"));
+            Assert.NotNull(dao.GetFileByPath("/d/c/atwo.xlsx"));
 
             Assert.True(dao.DeleteByDirectory("/d/b/"));
             Assert.Null(dao.GetFileByPath("/d/b/one.xlsx"));
             Assert.Null(dao.GetFileByPath("/d/b/two.xlsx"));
+
+            // A folder rename passes the old folder without a separator; a sibling sharing its
+            // prefix keeps its rows.
+            dao.AddOrUpdate(Row("/d/e/one.xlsx", "fe", 5));
+            dao.AddOrUpdate(Row("/d/ee/one.xlsx", "fee", 6));
+            Assert.True(dao.DeleteByDirectory("/d/e"));
+            Assert.Null(dao.GetFileByPath("/d/e/one.xlsx"));
+            Assert.NotNull(dao.GetFileByPath("/d/ee/one.xlsx"));
+
+            // A lookup leaves no statement open, so another connection can write to the file.
+            using (var other = new SQLiteConnection("Data Source=" + Path.Combine(ctx.LocalSqlDatabasePath, ctx.LocalDBFileName) + ";Default Timeout=1"))
+            {
+                other.Open();
+                Assert.Equal(1, new SQLiteCommand("DELETE from files_sync_stats WHERE [Path] = '/d/ee/one.xlsx'", other).ExecuteNonQuery());
+            }
             dao.ShutDown();
         }
 

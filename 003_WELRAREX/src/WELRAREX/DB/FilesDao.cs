@@ -32,19 +32,21 @@ namespace WELRAREX.DB
                 new SQLiteConnection(@"Data Source=" + dbFilePath + ";Version=3;");
             _dbConnection.Open();
 
-            SQLiteCommand command =
+            using (SQLiteCommand command =
                 new SQLiteCommand(
                     "CREATE TABLE if not exists " + _tableName +
                     "([Id] INTEGER PRIMARY KEY AUTOINCREMENT, Path TEXT, FolderId TEXT, Modified DATETIME, ModifiedStatus DATETIME, Status INT default 0, DocumentId INT default 0); CREATE INDEX if not exists Path_index ON " + _tableName + " (Path)",
-                    _dbConnection);
-            // The CREATE already has DocumentId; the ALTER below adds it to tables from older
-            // versions, and its duplicate-column error on newer ones is swallowed.
-            command.ExecuteNonQuery();
-            try {
-                command.CommandText = "ALTER TABLE " + _tableName + " ADD COLUMN DocumentId INT default 0;";
+                    _dbConnection))
+            {
+                // The CREATE already has DocumentId; the ALTER below adds it to tables from older
+                // versions, and its duplicate-column error on newer ones is swallowed.
                 command.ExecuteNonQuery();
-             }
-            catch {}
+                try {
+                    command.CommandText = "ALTER TABLE " + _tableName + " ADD COLUMN DocumentId INT default 0;";
+                    command.ExecuteNonQuery();
+                 }
+                catch {}
+            }
             return true;
         }
 
@@ -73,22 +75,24 @@ namespace WELRAREX.DB
                 });
                 // Column indexes follow CREATE order: 0 Id, 1 Path, 2 FolderId, 3 Modified, 4
                 // ModifiedStatus, 5 Status, 6 DocumentId. Dates are stored as Unix timestamps.
-                var reader = command.ExecuteReader();
-                if (reader.HasRows)
+                using (var reader = command.ExecuteReader())
                 {
-                    // Returns the first matching row; a path should have only one.
-                    while (reader.Read())
+                    if (reader.HasRows)
                     {
-                        var fId = reader.GetValue(2);
-                        return new LormeVio.DB.DBFile
+                        // Returns the first matching row; a path should have only one.
+                        while (reader.Read())
                         {
-                            Path = reader.GetString(1),
-                            FolderId = fId != null && fId != DBNull.Value ? fId as string : null,
-                            Modified = reader.GetInt64(3).UnixTimestampToUtcDateTime(),
-                            ModifiedStatus = reader.GetInt64(4).UnixTimestampToUtcDateTime(),
-                            Status = (Models.SyncStatus) reader.GetInt32(5),
-                            DocumentId = reader.GetInt32(6),
-                        };
+                            var fId = reader.GetValue(2);
+                            return new LormeVio.DB.DBFile
+                            {
+                                Path = reader.GetString(1),
+                                FolderId = fId != null && fId != DBNull.Value ? fId as string : null,
+                                Modified = reader.GetInt64(3).UnixTimestampToUtcDateTime(),
+                                ModifiedStatus = reader.GetInt64(4).UnixTimestampToUtcDateTime(),
+                                Status = (Models.SyncStatus) reader.GetInt32(5),
+                                DocumentId = reader.GetInt32(6),
+                            };
+                        }
                     }
                 }
             }
@@ -102,7 +106,10 @@ namespace WELRAREX.DB
         {
             try
             {
-                new SQLiteCommand("DELETE from " + _tableName, _dbConnection).ExecuteNonQuery();
+                using (SQLiteCommand command = new SQLiteCommand("DELETE from " + _tableName, _dbConnection))
+                {
+                    command.ExecuteNonQuery();
+                }
             }
             catch (Exception ex)
             {
@@ -200,17 +207,26 @@ namespace WELRAREX.DB
             return recordsCount;
         }
 
+        /// <summary>
+        /// Escapes the LIKE wildcards of a value for a pattern with ESCAPE '!'.
+        /// </summary>
+        private static string EscapeLike(string value)
+        {
+            return value.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_");
+        }
+
         public bool DeleteByLocationAndFile(string file, string folderId)
         {
             try
             {
                 LogHelper.Info("DeleteByLocationAndFile in FilesDao file=" + file + " folderId=" + folderId);
-                // This is a suffix match, so "%a.txt" also matches "ba.txt" within that folder; _
-                // and % in the name act as wildcards.
+                // The file is matched as the whole path or as its last part after a separator, so
+                // "a.txt" does not match "ba.txt"; _ and % in the name are escaped.
                 return RunSqlWithParams(
-                    "DELETE from " + _tableName + " WHERE [Path] LIKE @Path AND [FolderId] = @FolderId", new[]
+                    "DELETE from " + _tableName + " WHERE ([Path] LIKE @File ESCAPE '!' OR [Path] LIKE @Path ESCAPE '!') AND [FolderId] = @FolderId", new[]
                     {
-                        new SQLiteParameter("@Path", "%" + file),
+                        new SQLiteParameter("@File", EscapeLike(file)),
+                        new SQLiteParameter("@Path", "%" + System.IO.Path.DirectorySeparatorChar + EscapeLike(file)),
                         new SQLiteParameter("@FolderId", folderId)
                     }) > 0;
             }
@@ -226,11 +242,13 @@ namespace WELRAREX.DB
             try
             {
                 LogHelper.Info("DeleteByDirectory in FilesDao " + path);
-                // This is a prefix match, so "C:\\Docs" also removes rows under "C:\\Docs2".
+                // The directory itself and paths under it after a separator, so "C:\\Docs" keeps
+                // the rows under "C:\\Docs2"; _ and % in the path are escaped.
                 return RunSqlWithParams(
-                    "DELETE from " + _tableName + " WHERE [Path] LIKE @Path", new[]
+                    "DELETE from " + _tableName + " WHERE [Path] LIKE @Dir ESCAPE '!' OR [Path] LIKE @Path ESCAPE '!'", new[]
                     {
-                        new SQLiteParameter("@Path", path + "%")
+                        new SQLiteParameter("@Dir", EscapeLike(path.TrimEnd('\\', '/'))),
+                        new SQLiteParameter("@Path", EscapeLike(path.TrimEnd('\\', '/')) + System.IO.Path.DirectorySeparatorChar + "%")
                     }) > 0;
             }
             catch (Exception ex)

@@ -101,6 +101,13 @@ namespace BackEnd.Tests
             Assert.Equal(copy, renewed.Directory);
             Assert.NotEqual(read.INode, renewed.INode);
             Assert.Equal(renewed.FolderID, SyncFileConfig.GetConfig(copy).FolderID);
+
+            // So does an ini without a parent inode, as a root folder's is.
+            var noParent = SyncFileConfig.GetConfig(dir);
+            noParent.ParentINode = null;
+            var copy2 = TestEnv.NewTempDir();
+            Assert.True(noParent.SaveToFile(Path.Combine(copy2, SyncFileConfig.INI_FILE_NAME)));
+            Assert.NotEqual("server-uuid", SyncFileConfig.TryInitConfigFile(copy2).FolderID);
         }
 
         [Fact]

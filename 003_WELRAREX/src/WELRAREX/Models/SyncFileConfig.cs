@@ -137,9 +137,9 @@ namespace WELRAREX.Models
                     ex.LogExceptionError("UpgradeIniIfNeeded->Exception in get GetDirectoryExtraInfo for parent");
                 }
 
-                // The inode is overwritten here, so the copied-folder check in TryInitConfigFile
-                // can only catch files that were already complete.
-                if (currExtraInfo.INode.ToString() != INode)
+                // The inode is only filled in when missing; a different one is left for the
+                // copied-folder check in TryInitConfigFile.
+                if (String.IsNullOrWhiteSpace(INode))
                 {
                     LogHelper.Info(String.Format("UpgradeIniIfNeeded->INode different curr={0} old={1}", currExtraInfo.INode, INode));
                     INode = currExtraInfo.INode.ToString();
@@ -257,8 +257,8 @@ namespace WELRAREX.Models
                 var path = Path.Combine(dir, INI_FILE_NAME);
                 if (CheckIfNeedToRewriteIni(path, currentSyncLocation, out res))
                 {
-                    // uuid is never assigned, so both log lines that include it print an empty id.
-                    string uuid = "";
+                    // The server's uuid for the log lines below; empty without a server location.
+                    string uuid = currentSyncLocation != null ? currentSyncLocation.uuid : "";
                     if (currentSyncLocation != null)
                     {
                         res = SyncFileConfig.Create(currentSyncLocation);

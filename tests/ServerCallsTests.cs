@@ -21,6 +21,14 @@ namespace BackEnd.Tests
             _server.Stop();
         }
 
+        private class FailingProvider : WELRAREX.Providers.ExcelProvider
+        {
+            public override bool Init()
+            {
+                return false;
+            }
+        }
+
         /// <summary>
         /// One file's upload in the order SyncManagerBase runs it.
         /// </summary>
@@ -70,6 +78,11 @@ namespace BackEnd.Tests
 
             var refused = Sync(TestEnv.LoggedInContext(_server, "unknown"), TestEnv.Spreadsheet(autoSync: true));
             Assert.NotEqual(SyncResult.Success, refused.Result);
+            Assert.Empty(_server.State.GetDocuments());
+
+            var noProvider = TestEnv.LoggedInContext(_server);
+            noProvider.ExcelDataProvidersObject = new FailingProvider();
+            Assert.Equal(SyncResult.FailOrCancel, Sync(noProvider, TestEnv.Spreadsheet(autoSync: true)).Result);
             Assert.Empty(_server.State.GetDocuments());
         }
 

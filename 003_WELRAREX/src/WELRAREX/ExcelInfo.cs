@@ -66,7 +66,10 @@ namespace WELRAREX
             var dataReady = false;
             try
             {
-                provider.Init();
+                if (!provider.Init())
+                {
+                    throw new InvalidOperationException("Init returned false");
+                }
                 LogHelper.Debug("Start provider " + provider.Name);
 
                 MD5 = provider.GetMD5(FilePath);

@@ -52,6 +52,8 @@ namespace BackEnd.Tests
             Assert.False(bad.Success);
             Assert.False(string.IsNullOrEmpty(bad.ErrorMessage));
             Assert.Equal("I am ok", client.Ask(NotifyMessageType.TEST_CONNECT, NotifyMessageType.TEST_CONNECT).Data);
+            client.SendInTwoParts(NotifyMessageType.TEST_CONNECT);
+            Assert.Equal("I am ok", client.Expect(NotifyMessageType.TEST_CONNECT).Data);
 
             Assert.True(client.Ask(NotifyMessageType.GET_LOGOUT, NotifyMessageType.RET_GET_LOGOUT).Success);
             other.Expect(NotifyMessageType.GET_LOGOUT);

@@ -102,6 +102,19 @@ namespace BackEnd.Tests
         }
 
         /// <summary>
+        /// One framed message written in two parts with a pause between them.
+        /// </summary>
+        public void SendInTwoParts(NotifyMessageType type)
+        {
+            var framed = new MemoryStream();
+            new StreamString(framed).WriteString(NotifyMessage.Create("id", type, null).SerializeJSON());
+            _pipe.Write(framed.ToArray(), 0, 20);
+            _pipe.Flush();
+            Thread.Sleep(300);
+            _pipe.Write(framed.ToArray(), 20, (int)framed.Length - 20);
+        }
+
+        /// <summary>
         /// The next message of that type, skipping others.
         /// </summary>
         public NotifyMessage Expect(NotifyMessageType type, int timeoutMs = 20000)

@@ -27,8 +27,22 @@ namespace WELRAREX.Models
 
             len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
+            if (len < 0)
+            {
+                throw new EndOfStreamException();
+            }
             var inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            // A pipe or socket may hand the payload over in several parts.
+            int read = 0;
+            while (read < len)
+            {
+                int n = ioStream.Read(inBuffer, read, len - read);
+                if (n == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                read += n;
+            }
 
             return streamEncoding.GetString(inBuffer);
         }
@@ -37,17 +51,18 @@ namespace WELRAREX.Models
         {
             var outBuffer = streamEncoding.GetBytes(outString);
             int len = outBuffer.Length;
-            // The two-byte prefix caps a payload at 65535 bytes, so longer text is cut to fit.
+            // The two-byte prefix caps a payload at 65535 bytes, so longer text is cut to the
+            // 65534 bytes of whole UTF-16 units that fit.
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = (int)UInt16.MaxValue - 1;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));
             ioStream.Write(outBuffer, 0, len);
             ioStream.Flush();
 
-            return outBuffer.Length + 2;
+            return len + 2;
         }
     }
 }

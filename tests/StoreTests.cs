@@ -66,7 +66,11 @@ namespace BackEnd.Tests
             using (var other = new SQLiteConnection("Data Source=" + Path.Combine(ctx.LocalSqlDatabasePath, ctx.LocalDBFileName) + ";Default Timeout=1"))
             {
                 other.Open();
-                Assert.Equal(1, new SQLiteCommand("DELETE from files_sync_stats WHERE [Path] = '/d/ee/one.xlsx'", other).ExecuteNonQuery());
+                using (var delete = new SQLiteCommand("DELETE from files_sync_stats WHERE [Path] = @Path", other))
+                {
+                    delete.Parameters.AddWithValue("@Path", "/d/ee/one.xlsx");
+                    Assert.Equal(1, delete.ExecuteNonQuery());
+                }
             }
             dao.ShutDown();
         }

@@ -222,11 +222,12 @@ namespace WELRAREX.DB
                 LogHelper.Info("DeleteByLocationAndFile in FilesDao file=" + file + " folderId=" + folderId);
                 // The file is matched as the whole path or as its last part after a separator, so
                 // "a.txt" does not match "ba.txt"; _ and % in the name are escaped.
+                var name = EscapeLike(file);
                 return RunSqlWithParams(
                     "DELETE from " + _tableName + " WHERE ([Path] LIKE @File ESCAPE '!' OR [Path] LIKE @Path ESCAPE '!') AND [FolderId] = @FolderId", new[]
                     {
-                        new SQLiteParameter("@File", EscapeLike(file)),
-                        new SQLiteParameter("@Path", "%" + System.IO.Path.DirectorySeparatorChar + EscapeLike(file)),
+                        new SQLiteParameter("@File", name),
+                        new SQLiteParameter("@Path", "%" + System.IO.Path.DirectorySeparatorChar + name),
                         new SQLiteParameter("@FolderId", folderId)
                     }) > 0;
             }
@@ -244,11 +245,12 @@ namespace WELRAREX.DB
                 LogHelper.Info("DeleteByDirectory in FilesDao " + path);
                 // The directory itself and paths under it after a separator, so "C:\\Docs" keeps
                 // the rows under "C:\\Docs2"; _ and % in the path are escaped.
+                var dir = EscapeLike(path.TrimEnd('\\', '/'));
                 return RunSqlWithParams(
                     "DELETE from " + _tableName + " WHERE [Path] LIKE @Dir ESCAPE '!' OR [Path] LIKE @Path ESCAPE '!'", new[]
                     {
-                        new SQLiteParameter("@Dir", EscapeLike(path.TrimEnd('\\', '/'))),
-                        new SQLiteParameter("@Path", EscapeLike(path.TrimEnd('\\', '/')) + System.IO.Path.DirectorySeparatorChar + "%")
+                        new SQLiteParameter("@Dir", dir),
+                        new SQLiteParameter("@Path", dir + System.IO.Path.DirectorySeparatorChar + "%")
                     }) > 0;
             }
             catch (Exception ex)

@@ -82,11 +82,11 @@ namespace WELRAREX.DB
                         // Returns the first matching row; a path should have only one.
                         while (reader.Read())
                         {
-                            var fId = reader.GetValue(2);
+                            var folderId = reader.GetValue(2);
                             return new LormeVio.DB.DBFile
                             {
                                 Path = reader.GetString(1),
-                                FolderId = fId != null && fId != DBNull.Value ? fId as string : null,
+                                FolderId = folderId != null && folderId != DBNull.Value ? folderId as string : null,
                                 Modified = reader.GetInt64(3).UnixTimestampToUtcDateTime(),
                                 ModifiedStatus = reader.GetInt64(4).UnixTimestampToUtcDateTime(),
                                 Status = (Models.SyncStatus) reader.GetInt32(5),
@@ -136,7 +136,7 @@ namespace WELRAREX.DB
                             new SQLiteParameter("@ModifiedStatus", file.ModifiedStatus.UnixTimestampLong()),
                             new SQLiteParameter("@FolderId", file.FolderId),
                             new SQLiteParameter("@Status", (int)file.Status),
-                            new SQLiteParameter("@DocumentId", (int)file.DocumentId),
+                            new SQLiteParameter("@DocumentId", file.DocumentId),
                         }
                         ) > 0;
                 }
@@ -155,7 +155,7 @@ namespace WELRAREX.DB
                                 new SQLiteParameter("@Status", (int)file.Status),
                                 new SQLiteParameter("@FolderId", file.FolderId),
                                 new SQLiteParameter("@ModifiedStatus", file.ModifiedStatus.UnixTimestampLong()),
-                                new SQLiteParameter("@DocumentId", (int)file.DocumentId),
+                                new SQLiteParameter("@DocumentId", file.DocumentId),
                             }) > 0;
                     }
                 }
@@ -260,20 +260,20 @@ namespace WELRAREX.DB
             return false;
         }
 
-        public bool Delete(string fileName)
+        public bool Delete(string fullPath)
         {
             try
             {
-                LogHelper.Info("Delete in FilesDao " + fileName);
+                LogHelper.Info("Delete in FilesDao " + fullPath);
                 return RunSqlWithParams(
                     "DELETE from " + _tableName + " WHERE [Path] = @Path", new[]
                     {
-                        new SQLiteParameter("@Path", fileName)
+                        new SQLiteParameter("@Path", fullPath)
                     }) > 0;
             }
             catch (Exception ex)
             {
-                ex.LogExceptionError("Error deleting local DB " + fileName);
+                ex.LogExceptionError("Error deleting local DB " + fullPath);
             }
             return false;
         }

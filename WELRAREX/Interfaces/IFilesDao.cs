@@ -10,7 +10,7 @@ namespace WELRAREX.Interfaces
         /// <summary>
         /// Must succeed before any other call; ShutDown ends use.
         /// </summary>
-        bool Init(IAppContext sc);
+        bool Init(IAppContext appContext);
         void ShutDown();
         DBFile GetFileByPath(string path);
         void DeleteAll();

@@ -102,9 +102,8 @@ namespace WELRAREX.Models
         {
             // && binds tighter than ||. Either a CSRF token plus session id, or a user name,
             // password and server URL, makes the config valid.
-            var valid = !string.IsNullOrWhiteSpace(this.CsrfToken) && !string.IsNullOrWhiteSpace(this.SessionId) ||
-                        !string.IsNullOrWhiteSpace(this.UserName) && !string.IsNullOrWhiteSpace(this.Password) && !string.IsNullOrWhiteSpace(this.ServerUrl);
-            return valid;
+            return !string.IsNullOrWhiteSpace(this.CsrfToken) && !string.IsNullOrWhiteSpace(this.SessionId) ||
+                   !string.IsNullOrWhiteSpace(this.UserName) && !string.IsNullOrWhiteSpace(this.Password) && !string.IsNullOrWhiteSpace(this.ServerUrl);
         }
 
         public static bool operator ==(ConfigSettings x, ConfigSettings y)

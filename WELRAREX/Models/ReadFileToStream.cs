@@ -7,21 +7,19 @@ namespace WELRAREX.Models
     /// </summary>
     public class ReadFileToStream
     {
-        private string fn;               // Filename
-        private StreamString ss;        // Stream wrapper
+        private string _fileName;
+        private StreamString _streamString;
 
-        public ReadFileToStream(StreamString str, string filename)
+        public ReadFileToStream(StreamString streamString, string filename)
         {
-            fn = filename;
-            ss = str;
+            _fileName = filename;
+            _streamString = streamString;
         }
 
         public void Start()
         {
             // Reads the entire file into memory, so large files cost their full size in memory.
-            string contents = File.ReadAllText(fn);
-
-            ss.WriteString(contents);
+            _streamString.WriteString(File.ReadAllText(_fileName));
         }
     }
 }

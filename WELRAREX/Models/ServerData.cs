@@ -100,12 +100,12 @@ namespace WELRAREX.Models
                 e.LogExceptionWarn("Can not resolve GetUniversalName for: " + folder.FolderPath);
             }
 
-            DirectoryUtils.DirectoryExtraInfo ei;
+            DirectoryUtils.DirectoryExtraInfo extraInfo;
             // Without extra info, nodeId and devId stay null rather than stopping the build.
-            if (folder.FolderPath.GetDirectoryExtraInfo(out ei))
+            if (folder.FolderPath.GetDirectoryExtraInfo(out extraInfo))
             {
-                res.nodeId = ei.INode.ToString();
-                res.devId = ei.DeviceId.ToString();
+                res.nodeId = extraInfo.INode.ToString();
+                res.devId = extraInfo.DeviceId.ToString();
             }
             else
             {
@@ -183,28 +183,28 @@ namespace WELRAREX.Models
         /// Returns 0 when the response, its version or the version id is missing, so 0 means no
         /// version.
         /// </summary>
-        public static int GetSafeDocumentVersionId(CreateDocumentResponse obj)
+        public static int GetSafeDocumentVersionId(CreateDocumentResponse response)
         {
-            if (obj == null || obj.document_version == null || obj.document_version.current_version_id == null)
+            if (response == null || response.document_version == null || response.document_version.current_version_id == null)
             {
                 return 0;
             }
 
-            return obj.document_version.current_version_id.Value;
+            return response.document_version.current_version_id.Value;
         }
 
         /// <summary>
         /// Returns 0 when the response or its document is missing, so callers can't tell that apart
         /// from a real id of 0.
         /// </summary>
-        public static int GetSafeDocumentId(CreateDocumentResponse obj)
+        public static int GetSafeDocumentId(CreateDocumentResponse response)
         {
-            if (obj == null || obj.document == null)
+            if (response == null || response.document == null)
             {
                 return 0;
             }
 
-            return obj.document.id;
+            return response.document.id;
         }
     }
 

@@ -23,9 +23,7 @@ namespace WELRAREX.Models
         /// </summary>
         public string ReadString()
         {
-            int len = 0;
-
-            len = ioStream.ReadByte() * 256;
+            int len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             if (len < 0)
             {
@@ -55,7 +53,7 @@ namespace WELRAREX.Models
             // 65534 bytes of whole UTF-16 units that fit.
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue - 1;
+                len = UInt16.MaxValue - 1;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));

@@ -266,7 +266,7 @@ namespace WELRAREX.Models
                     }
                     else
                     {
-                        LogHelper.Info((String.Format("Need to write NEW ini {0}, autoSync={1}", dir, autoSync)));
+                        LogHelper.Info(String.Format("Need to write NEW ini {0}, autoSync={1}", dir, autoSync));
                         res = SyncFileConfig.Create(dir, autoSync);
                     }
                     

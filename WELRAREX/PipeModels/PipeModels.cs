@@ -49,9 +49,9 @@ namespace WELRAREX.PipeModels
         /// Success is set to true here, so callers reporting a failure must clear it and fill
         /// ErrorMessage themselves.
         /// </summary>
-        public static NotifyMessage Create(string Id, NotifyMessageType type, string data = null)
+        public static NotifyMessage Create(string id, NotifyMessageType type, string data = null)
         {
-            return new NotifyMessage() {Id = Id, MessageType = type, Data = data, Success = true};
+            return new NotifyMessage() {Id = id, MessageType = type, Data = data, Success = true};
         }
     }
 

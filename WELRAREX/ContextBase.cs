@@ -156,8 +156,7 @@ namespace WELRAREX
         /// </summary>
         public virtual CookieCollection GetCookieCollection(ConfigSettings configSettings = null)
         {
-            var cookies = new CookieCollection();
-            return cookies;
+            return new CookieCollection();
         }
 
         /// <summary>
@@ -184,9 +183,8 @@ namespace WELRAREX
             opsNotify.Init(this);
             OperationsNotify = opsNotify;
 
-            var logsManager = new ServerLogsManager();
             // The manager is stored on the context before its Init starts the flush timer.
-            this.LogsManager = logsManager;
+            this.LogsManager = new ServerLogsManager();
             LogsManager.Init(this);
 
             return true;

@@ -73,12 +73,12 @@ namespace WELRAREX {
 		protected DRBaseService() {
 			_serverPipes = new ServerPipe[MaxPipes];
 			try {
-				var l = System.Environment.GetEnvironmentVariables();
-				LogHelper.Info($"NUMBER_OF_PROCESSORS: {l.GetValueOrDefault("NUMBER_OF_PROCESSORS", "n/a")}");
-				LogHelper.Info($"PROCESSOR_ARCHITECTURE: {l.GetValueOrDefault("PROCESSOR_ARCHITECTURE", "n/a")}");
-				LogHelper.Info($"PROCESSOR_IDENTIFIER: {l.GetValueOrDefault("PROCESSOR_IDENTIFIER", "n/a")}");
-				LogHelper.Info($"PROCESSOR_LEVEL: {l.GetValueOrDefault("PROCESSOR_LEVEL", "n/a")}");
-				LogHelper.Info($"PROCESSOR_REVISION: {l.GetValueOrDefault("PROCESSOR_REVISION", "n/a")}");
+				var environmentVariables = System.Environment.GetEnvironmentVariables();
+				LogHelper.Info($"NUMBER_OF_PROCESSORS: {environmentVariables.GetValueOrDefault("NUMBER_OF_PROCESSORS", "n/a")}");
+				LogHelper.Info($"PROCESSOR_ARCHITECTURE: {environmentVariables.GetValueOrDefault("PROCESSOR_ARCHITECTURE", "n/a")}");
+				LogHelper.Info($"PROCESSOR_IDENTIFIER: {environmentVariables.GetValueOrDefault("PROCESSOR_IDENTIFIER", "n/a")}");
+				LogHelper.Info($"PROCESSOR_LEVEL: {environmentVariables.GetValueOrDefault("PROCESSOR_LEVEL", "n/a")}");
+				LogHelper.Info($"PROCESSOR_REVISION: {environmentVariables.GetValueOrDefault("PROCESSOR_REVISION", "n/a")}");
 			}
 			catch (Exception e) {
 				LogHelper.Warn("Failed to read environment variables " + e.Message);
@@ -93,7 +93,7 @@ namespace WELRAREX {
 				_pipesTimer.Stop();
 				_pipesTimer = null;
 			}
-			_pipesTimer = new System.Timers.Timer(10000);
+			_pipesTimer = new System.Timers.Timer(DateUtils.Seconds10);
 			_pipesTimer.Elapsed += OnSetupPipes;
 			_pipesTimer.Enabled = true;
 			_pipesTimer.Start();
@@ -172,7 +172,7 @@ namespace WELRAREX {
 			}
 
 			// start the service
-			_startTimer.Interval = 1000;
+			_startTimer.Interval = DateUtils.Seconds1;
 			_startTimer.AutoReset = false;
 			_startTimer.Elapsed += (t, ar) => {
 				DoStart(null);

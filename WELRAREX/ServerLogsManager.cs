@@ -27,7 +27,7 @@ namespace WELRAREX
 
             // AutoReset is false, so each tick fires once; OnFlushLog restarts the timer when it
             // finishes.
-            _flushTimer = new Timer(10000);
+            _flushTimer = new Timer(DateUtils.Seconds10);
             _flushTimer.Elapsed += OnFlushLog;
             _flushTimer.Enabled = true;
             _flushTimer.AutoReset = false;
@@ -110,8 +110,8 @@ namespace WELRAREX
                         {
                             var request = new RestRequest(_appContext.Urls.AddLogs, Method.POST)
                             {
-                                Timeout = (int)DateUtils.MillisecondsIn5Minutes,
-                                ReadWriteTimeout = (int)DateUtils.MillisecondsIn5Minutes
+                                Timeout = DateUtils.MillisecondsIn5Minutes,
+                                ReadWriteTimeout = DateUtils.MillisecondsIn5Minutes
                             };
 
                             LogHelper.Debug($"Sending logs to server. Batch={iteration}");

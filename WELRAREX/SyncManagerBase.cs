@@ -61,7 +61,7 @@ namespace WELRAREX
             LogHelper.Info("Initializing under user " + Environment.UserName);
             SyncedFilesReport = new List<FileReport>();
             NotifyStatus(NotifyMessage.Create(Guid.NewGuid().ToString(), NotifyMessageType.InitReceived, null));
-            _configTimer = new System.Timers.Timer(10000);
+            _configTimer = new System.Timers.Timer(DateUtils.Seconds10);
             _configTimer.Elapsed += OnTimedEvent;
 
 
@@ -542,10 +542,10 @@ namespace WELRAREX
         }
 
 
-        private void fileSWatch_Deleted(object sender, FileSystemEventArgs arg2)
+        private void fileSWatch_Deleted(object sender, FileSystemEventArgs arg)
         {
-            var fullPath = arg2.FullPath;
-            var fileName = arg2.Name;
+            var fullPath = arg.FullPath;
+            var fileName = arg.Name;
             LogHelper.Debug("Deleted " + fullPath + " " + fileName);
 
             // The work runs off the watcher's callback thread so event delivery is not held up by
@@ -727,9 +727,9 @@ namespace WELRAREX
 
         private void fileSWatch_Renamed(object sender, FileSystemEventArgs arg)
         {
-            var obj = arg as RenamedEventArgs;
-            var fullPath = obj?.FullPath;
-            var oldFullPath = obj?.OldFullPath;
+            var renamedArgs = arg as RenamedEventArgs;
+            var fullPath = renamedArgs?.FullPath;
+            var oldFullPath = renamedArgs?.OldFullPath;
 
             LogHelper.Debug("Renamed " + fullPath + ", " + oldFullPath);
 

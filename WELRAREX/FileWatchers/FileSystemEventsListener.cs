@@ -112,10 +112,8 @@ namespace WELRAREX.FileWatchers
             {
                 return;
             }
-            int i = 0;
             foreach (FileState currectFileInPolling in changes)
             {
-                i++;
                 FileChangedPolling?.Invoke(this, currectFileInPolling);
             }
         }
@@ -135,7 +133,7 @@ namespace WELRAREX.FileWatchers
                     if (!IsValidFileForSync(keyValue.Value.FilePath)) // until written otherwise continue               
                     {
                         continue;
-                    };
+                    }
                     var localLastWriteUtc = FileUtils.GetFileLastWriteUtc(keyValue.Value.FilePath);
                     // WinMinTimeUtc is taken to mean the file is gone. An unchanged write time
                     // means there is nothing to sync.
@@ -425,7 +423,7 @@ namespace WELRAREX.FileWatchers
                     {
                         // An ini file is written only when the directory exists and has none.
                         // Errors are logged and not thrown.
-                        SyncFileConfig.WriteConfigFileForSyncLocationOrCreateNew(dir, false, GetServerSynLocation(dir));
+                        SyncFileConfig.WriteConfigFileForSyncLocationOrCreateNew(dir, false, GetServerSyncLocation(dir));
                     }
                 }
             }
@@ -443,13 +441,13 @@ namespace WELRAREX.FileWatchers
             {
                 // This lookup compares paths exactly. The removal below uses IsSamePath, which may
                 // match a different watcher entry.
-                var checkFilt = _listFileSystemWatcher.FirstOrDefault(b => b.Path == fld.FolderPath);
-                if (checkFilt != null)//should be null - synced, Folder could come back online, watch again immediately
+                var folderWatcher = _listFileSystemWatcher.FirstOrDefault(b => b.Path == fld.FolderPath);
+                if (folderWatcher != null)//should be null - synced, Folder could come back online, watch again immediately
                 {
-                    LogHelper.Info("Folder is not online. Stop watching " + checkFilt.Path);
-                    FileSystemWatcher rem = _listFileSystemWatcher.FirstOrDefault(b => DirectoryUtils.IsSamePath(b.Path, fld.FolderPath));
-                    StopWatching(rem);
-                    _listFileSystemWatcher.Remove(rem);
+                    LogHelper.Info("Folder is not online. Stop watching " + folderWatcher.Path);
+                    FileSystemWatcher watcherToRemove = _listFileSystemWatcher.FirstOrDefault(b => DirectoryUtils.IsSamePath(b.Path, fld.FolderPath));
+                    StopWatching(watcherToRemove);
+                    _listFileSystemWatcher.Remove(watcherToRemove);
                 }
             }
         }

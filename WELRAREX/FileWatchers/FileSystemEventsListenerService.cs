@@ -109,15 +109,15 @@ namespace WELRAREX.FileWatchers
             int idx = 0;
             // Snapshot of online roots, so the progress count "idx of N" stays consistent while
             // the bag may change.
-            var folders1 = folders.Where(f => f.IsOnline).ToList();
-            foreach (var f in folders1)
+            var onlineFolders = folders.Where(f => f.IsOnline).ToList();
+            foreach (var f in onlineFolders)
             {
                 try
                 {
                     idx++;
                     // send message to UI
                     AppContext.NotifyAPI?.SendMessage(NotifyMessage.Create(Guid.NewGuid().ToString(), NotifyMessageType.OnRootFolder, Utils.SerializeJSON(f)), -1);
-                    LogHelper.Info(string.Format("Root folder {0} of {1} {2}", idx, folders1.Count, f.FolderPath));
+                    LogHelper.Info(string.Format("Root folder {0} of {1} {2}", idx, onlineFolders.Count, f.FolderPath));
 
                     var dirsPathsToUpdate = new List<string>();
                     // Auto-sync roots register the root itself and, if sub-folders are included,
@@ -151,18 +151,18 @@ namespace WELRAREX.FileWatchers
                             // Writes or creates the local config, seeded with the server's
                             // existing location for this directory, so existing server settings
                             // are kept.
-                            var sy = SyncFileConfig.WriteConfigFileForSyncLocationOrCreateNew(dir, f.AutoSync, GetServerSynLocation(dir));
+                            var syncLocation = SyncFileConfig.WriteConfigFileForSyncLocationOrCreateNew(dir, f.AutoSync, GetServerSyncLocation(dir));
                             // A directory without a usable config is not sent to the server.
-                            if (sy == null)
+                            if (syncLocation == null)
                             {
                                 LogHelper.Error("Can not initialize ini file for " + dir);
                                 continue;
                             }
                             // The path is set after the config is written, so the sent entry
                             // carries the exact path string used locally.
-                            sy.path = dir;
+                            syncLocation.path = dir;
                             //we do not want to send folders that does not have a valid ini file, we check that abd write it up above
-                            syncLocations.locations.Add(sy);
+                            syncLocations.locations.Add(syncLocation);
                         }
                         catch (Exception ex)
                         {
@@ -189,12 +189,12 @@ namespace WELRAREX.FileWatchers
             {
                 try
                 {
-                    XmlSerializer file = new XmlSerializer(typeof(List<FolderSettings>));
+                    XmlSerializer serializer = new XmlSerializer(typeof(List<FolderSettings>));
                     LogHelper.Info("Reading config file " + AppContext.FolderSettings);
                     using (StreamReader sr = new StreamReader(AppContext.FolderSettings))
                     {
                         //Reading the User Watch folders data
-                        List<FolderSettings> lstfolders = (List<FolderSettings>)file.Deserialize(sr);
+                        List<FolderSettings> lstfolders = (List<FolderSettings>)serializer.Deserialize(sr);
 
                         //from List<Models.FolderSetting> to ConcurrentBag<FolderSetting>
                         _listFolders = new ConcurrentBag<FolderSettings>(lstfolders);
@@ -320,14 +320,14 @@ namespace WELRAREX.FileWatchers
                         {
                             continue; //ignore hidden folders
                         }
-                        var d = FileUtils.GetFileLastWriteUtc(p);
+                        var lastWriteUtc = FileUtils.GetFileLastWriteUtc(p);
                         // WinMinTimeUtc marks a file whose write time could not be read; it is
                         // skipped rather than treated as changed.
-                        if (d == DateUtils.WinMinTimeUtc)
+                        if (lastWriteUtc == DateUtils.WinMinTimeUtc)
                         {
                             continue;
                         }
-                        if (!IsValidFileFromLocalDB(p, d))
+                        if (!IsValidFileFromLocalDB(p, lastWriteUtc))
                         {
                             continue;
                         }
@@ -345,12 +345,12 @@ namespace WELRAREX.FileWatchers
                             // A tracked file is returned only if its disk time differs from the
                             // stored one. The stored time is updated in place, so the same change
                             // is not returned again.
-                            var v = _files[p];
+                            var fileState = _files[p];
                             //update from disk because service might miss notification
-                            if (d != DateUtils.WinMinTimeUtc && v.FileModifiedUtc != d)
+                            if (lastWriteUtc != DateUtils.WinMinTimeUtc && fileState.FileModifiedUtc != lastWriteUtc)
                             {
-                                v.FileModifiedUtc = d;
-                                res.Add(v);
+                                fileState.FileModifiedUtc = lastWriteUtc;
+                                res.Add(fileState);
                             }
                         }
                     }

@@ -259,11 +259,10 @@ namespace WELRAREX.FileWatchers
 							}
 							else
 							{
-								SyncLocation sl;
 								// An archived entry removes the key from the sync list, and so
 								// its entry in _files below; the directory in _allDirectories
 								// stays.
-								if (!_allSyncFiles.TryRemove(file.GetKey(), out sl))
+								if (!_allSyncFiles.TryRemove(file.GetKey(), out _))
 								{
 									LogHelper.Warn($"Failed to remove the {file.filename} from all sync files");
 								}
@@ -376,35 +375,35 @@ namespace WELRAREX.FileWatchers
 		/// </summary>
 		public bool ReplaceConfigFilesPathsRecursive(string dir)
 		{
-			bool bRes = true;
+			bool success = true;
 			try
 			{
 				foreach (var file in dir.GetFilesOrDirsRecursive(DirectoryUtils.WILDCARD, excludeFiles: new List<string>() { AppContext.DrIniFile }))
 				{
 					try
 					{
-						var bd = Path.GetDirectoryName(file);
+						var fileDirectory = Path.GetDirectoryName(file);
 						SyncFileConfig cfg = FileUtils.GetAllFileText(file).DeserializeJSON<SyncFileConfig>();
-						if (!cfg.Directory.CmpNoCase(bd))
+						if (!cfg.Directory.CmpNoCase(fileDirectory))
 						{
-                            LogHelper.Info("Changing ini file directory from " + cfg.Directory + " to " + bd);
-							cfg.Directory = bd;
+                            LogHelper.Info("Changing ini file directory from " + cfg.Directory + " to " + fileDirectory);
+							cfg.Directory = fileDirectory;
 							cfg.SaveToFile(file);
 						}
 					}
 					catch (Exception e)
 					{
 					    e.LogExceptionError("Error querying/writing file " + file + " in ReplaceConfigFilesPathsRecursive");
-						bRes = false;
+						success = false;
 					}
 				}
 			}
 			catch (Exception e)
 			{
 			    e.LogExceptionError("Error querying/writing directory " + dir + " in ReplaceConfigFilesPathsRecursive");
-				bRes = false;
+				success = false;
 			}
-			return bRes;
+			return success;
 		}
 
 		private bool UpdateServerWithNewDirectories(string dir, bool includeSubFolders)
@@ -416,8 +415,7 @@ namespace WELRAREX.FileWatchers
 			{
 				syncpaths.UnionWith(Directory.GetDirectories(dir, DirectoryUtils.WILDCARD, SearchOption.AllDirectories));
 			}
-		    bool hasTrue = AddDirectories(syncpaths);
-			return hasTrue;
+		    return AddDirectories(syncpaths);
 		}
 
 		protected virtual bool IsSettingsPath(string path)
@@ -648,8 +646,7 @@ namespace WELRAREX.FileWatchers
 			{
 				if (folder.IsNetworkFolder)
 				{
-					var diff = (DateTime.UtcNow - folder.LastPermissionCheck);
-					return diff.Value.TotalMinutes > 10;
+					return (DateTime.UtcNow - folder.LastPermissionCheck).Value.TotalMinutes > 10;
 				}
 				return false;
 			}
@@ -672,16 +669,14 @@ namespace WELRAREX.FileWatchers
 					if (!Directory.Exists(dir))
 					{
 						LogHelper.Info($"NOT Restoring the ini file {dir}");
-						DateTime dt;
-						_deleteConfigFilesToRestore.TryRemove(file.Key, out dt);
+						_deleteConfigFilesToRestore.TryRemove(file.Key, out _);
 						continue;
 					}
 					if ((dateTimeUtc - file.Value).TotalSeconds > 10)
 					{
 						LogHelper.Info($"Restoring the ini file {dir}");
-						SyncFileConfig.WriteIniFromSyncLocation(dir, false, this.GetServerSynLocation(dir));
-						DateTime dt;
-						_deleteConfigFilesToRestore.TryRemove(file.Key, out dt);
+						SyncFileConfig.WriteIniFromSyncLocation(dir, false, this.GetServerSyncLocation(dir));
+						_deleteConfigFilesToRestore.TryRemove(file.Key, out _);
 					}
 				}
 				catch (Exception e)
@@ -927,23 +922,23 @@ namespace WELRAREX.FileWatchers
 				Retry.DoWithRetry(() =>
 				{
 					LogHelper.Info($"Start getting pswrd from server file={fileName} location={cfg.FolderID}");
-					RestRequest requestRename = new RestRequest(AppContext.Urls.GetPassword, Method.POST);
-					var renameLocationJson = new
+					RestRequest passwordRequest = new RestRequest(AppContext.Urls.GetPassword, Method.POST);
+					var passwordRequestJson = new
 					{
 						location = cfg.FolderID,
 						path = fileName.GetFileNameOnly()
 					};
-					requestRename.AddParameter(Utils.APPLICATION_JSON, new JavaScriptSerializer()
-						  .Serialize(renameLocationJson),
+					passwordRequest.AddParameter(Utils.APPLICATION_JSON, new JavaScriptSerializer()
+						  .Serialize(passwordRequestJson),
 						  ParameterType.RequestBody);
-					IRestResponse responseRename = AppContext.RestClient.Execute(requestRename);
+					IRestResponse passwordResponse = AppContext.RestClient.Execute(passwordRequest);
 
-					if (responseRename.StatusCode != HttpStatusCode.OK)
+					if (passwordResponse.StatusCode != HttpStatusCode.OK)
 					{
-						LogHelper.Error($"Error getting password {responseRename.StatusCode} err={responseRename.Content}");
+						LogHelper.Error($"Error getting password {passwordResponse.StatusCode} err={passwordResponse.Content}");
 						return false;
 					}
-					pswrd = Utils.DeserializeJSON<PasswordResponse>(WebUtility.HtmlDecode(responseRename.Content)).passwd;
+					pswrd = Utils.DeserializeJSON<PasswordResponse>(WebUtility.HtmlDecode(passwordResponse.Content)).passwd;
 					LogHelper.Info("Got pswrd from server from " + fileName);
 					return true;
 				}, DateUtils.Seconds5, 10, idx => !_ended);
@@ -968,11 +963,11 @@ namespace WELRAREX.FileWatchers
 			{
 				return errors;
 			}
-            foreach (FolderSettings o in _listFolders)
+            foreach (FolderSettings folder in _listFolders)
             {
                 try
                 {
-                    if (string.IsNullOrWhiteSpace(o.FolderPath))
+                    if (string.IsNullOrWhiteSpace(folder.FolderPath))
                     {
                         continue;
                     }
@@ -980,19 +975,19 @@ namespace WELRAREX.FileWatchers
                     List<string> collectedDirs = new List<string>();
                     try
                     {
-                        LogHelper.Info("Start Scan " + o.FolderPath);
-                        collectedDirs = DirectoryUtils.GetFilesOrDirsRecursive(o.FolderPath, "*.*", null, null, false, null, true, errors, false);
+                        LogHelper.Info("Start Scan " + folder.FolderPath);
+                        collectedDirs = DirectoryUtils.GetFilesOrDirsRecursive(folder.FolderPath, "*.*", null, null, false, null, true, errors, false);
                     }
                     catch (Exception ex)
                     {
-                        LogHelper.Error("Error scanning " + o.FolderPath + ", message=" + ex.Message);
+                        LogHelper.Error("Error scanning " + folder.FolderPath + ", message=" + ex.Message);
                     }
-                    TryGetInodes(o.FolderPath, collectedDirs, errors);
-                    CheckDirectoryWritePermissions(o.FolderPath, collectedDirs, errors);
+                    TryGetInodes(folder.FolderPath, collectedDirs, errors);
+                    CheckDirectoryWritePermissions(folder.FolderPath, collectedDirs, errors);
                 }
                 catch (Exception e)
                 {
-                    LogHelper.Error("Error processing " + o.FolderPath + ", message=" + e.Message);
+                    LogHelper.Error("Error processing " + folder.FolderPath + ", message=" + e.Message);
                 }
             }
 
@@ -1007,8 +1002,7 @@ namespace WELRAREX.FileWatchers
             {
                 try
                 {
-                    DirectoryUtils.DirectoryExtraInfo info;
-                    if (!DirectoryUtils.GetDirectoryExtraInfo(dir, out info))
+                    if (!DirectoryUtils.GetDirectoryExtraInfo(dir, out _))
                     {
                         errors.Add(dir);
                         LogHelper.Error("GetDirectoryExtraInfo failed. Error dir=" + dir);
@@ -1025,7 +1019,7 @@ namespace WELRAREX.FileWatchers
         /// <summary>
         /// Returns null when no server directory matches the path.
         /// </summary>
-        protected SyncLocation GetServerSynLocation(string path)
+        protected SyncLocation GetServerSyncLocation(string path)
 		{
 			return _allServerDirectories.FirstOrDefault(s => s.Value.path.IsSamePath(path)).Value;
 		}

@@ -92,17 +92,15 @@ namespace WELRAREX.Syncers
         }
         public bool IsSyncable()
         {
-            string url;
-            IRestResponse response;
             Status = SyncStatus.DocumentStatusCheckStarted;
             // The server is asked by content hash, folder and name. A matching hash lets the
             // server answer that the file is already synced.
-            url = Context.Urls.SyncTestFile(_excelinf.MD5, FileSyncRequest.SyncFileConfig.FolderID, _excelinf.OrigFileNameOnly);
+            string url = Context.Urls.SyncTestFile(_excelinf.MD5, FileSyncRequest.SyncFileConfig.FolderID, _excelinf.OrigFileNameOnly);
             var request = new RestRequest(url, Method.GET);
             LogHelper.Info("Querying " + _excelinf.OrigFileFullPath);
             // This call is outside the try, so an exception from Execute skips the finally and
             // leaves DocumentId at its previous value.
-            response = Context.RestClient.Execute(request);
+            IRestResponse response = Context.RestClient.Execute(request);
             LastHttpStatusCode = response.StatusCode;            
             try
             {
@@ -117,7 +115,7 @@ namespace WELRAREX.Syncers
                 // The 304 reported inside the JSON body is checked before the HTTP status. An
                 // unchanged file therefore ends as Completed even when the HTTP code alone would
                 // look like a failure.
-                if (_document != null && _document.status == 304)
+                if (_document != null && _document.status == (int)HttpStatusCode.NotModified)
                 {
                     Result = SyncResult.AlreadySynced;
                     Status = SyncStatus.Completed;

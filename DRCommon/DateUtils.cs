@@ -36,7 +36,7 @@ namespace DRCommon
         /// <summary>
         /// Seconds since the Unix epoch, with the milliseconds as the fraction.
         /// </summary>
-        public static double UnixTimestampMiliseconds(DateTime dt)
+        public static double UnixTimestampWithMilliseconds(DateTime dt)
         {
             return Math.Round((dt.ToUniversalTime() - Epoch).TotalMilliseconds) / 1000.0;
         }

@@ -17,7 +17,7 @@ namespace DRCommon
         /// <summary>
         /// One form-data part holding a plain value under the given name.
         /// </summary>
-        public static HttpContent AddContentDisposionParam(string value, string name)
+        public static HttpContent AddContentDispositionParam(string value, string name)
         {
             var content = new StringContent(value ?? "");
             content.Headers.ContentType = null;

@@ -123,7 +123,7 @@ namespace DotNetUtils
         }
 
         /// <summary>
-        /// Walks dir (and its sub-folders matching wildcard when recursive). With excludeFiles
+        /// Walks dir (and its sub-folders matching wildcard when recursive). With filePatterns
         /// null it returns every folder, dir included. With it given (file names or wildcards) it
         /// returns the files that match one of them, or, when dirsOnly, the folders that hold such
         /// a file. When applyRegEx is set, includeRegEx must and excludeRegEx must not match the
@@ -131,7 +131,7 @@ namespace DotNetUtils
         /// when given.
         /// </summary>
         public static List<string> GetFilesOrDirsRecursive(this string dir, string wildcard, string includeRegEx = null, string excludeRegEx = null,
-            bool applyRegEx = true, List<string> excludeFiles = null, bool recursive = true, List<string> errors = null, bool dirsOnly = false)
+            bool applyRegEx = true, List<string> filePatterns = null, bool recursive = true, List<string> errors = null, bool dirsOnly = false)
         {
             var res = new List<string>();
             var dirs = new Queue<string>();
@@ -142,13 +142,13 @@ namespace DotNetUtils
                 try
                 {
                     var subs = Directory.GetDirectories(current, wildcard);
-                    if (excludeFiles == null)
+                    if (filePatterns == null)
                     {
                         AddIfMatches(res, current, applyRegEx, includeRegEx, excludeRegEx);
                     }
                     else
                     {
-                        var files = excludeFiles.SelectMany(p => Directory.GetFiles(current, p)).Distinct()
+                        var files = filePatterns.SelectMany(p => Directory.GetFiles(current, p)).Distinct()
                             .Where(f => !applyRegEx || Matches(f, includeRegEx, excludeRegEx)).ToList();
                         if (dirsOnly)
                         {

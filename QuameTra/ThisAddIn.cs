@@ -75,8 +75,7 @@ namespace QuameTra {
 			LogHelper.Info("buttonSign_Click");
 
             SignForm signForm = new SignForm();
-            DialogResult dialogResult = signForm.ShowDialog();
-            if (dialogResult == DialogResult.OK) {
+            if (signForm.ShowDialog() == DialogResult.OK) {
                 InsertCompliance(signForm.SigneeName, signForm.Description, signForm.SignFilePath);
             }
 		}
@@ -168,9 +167,8 @@ namespace QuameTra {
 		}
 
         public SyncFileConfig GetConfig(string dir) {
-            var iniFile = FileUtils.GetAllFileText(Path.Combine(dir, AppContext.DrIniFile));
-            var iniConfig = Utils.DeserializeJSON<SyncFileConfig>(iniFile);
-            return iniConfig;
+            var iniText = FileUtils.GetAllFileText(Path.Combine(dir, AppContext.DrIniFile));
+            return Utils.DeserializeJSON<SyncFileConfig>(iniText);
         }
 
 		private bool IsManaged(string file) {
@@ -184,9 +182,9 @@ namespace QuameTra {
 
 				if (iniConfig != null) {
 
-					var v = _allManagedFiles.Where(x => (StringUtils.CmpNoCase(x.Value.filename, fileOnly) && (x.Value.location == iniConfig.FolderID))).FirstOrDefault();
-					if (v.Value != null) {
-						v.Value.path = dir;
+					var entry = _allManagedFiles.Where(x => (StringUtils.CmpNoCase(x.Value.filename, fileOnly) && (x.Value.location == iniConfig.FolderID))).FirstOrDefault();
+					if (entry.Value != null) {
+						entry.Value.path = dir;
 
 						return true;
 					}
@@ -318,7 +316,7 @@ namespace QuameTra {
 			}
 		}
 
-		private void PipeClient_OnPipeClose(string json) {
+		private void PipeClient_OnPipeClose(string pipeName) {
 			//Clean all
 			try {
 				//Stop reissuing getting data - only released after reconnect
@@ -332,7 +330,7 @@ namespace QuameTra {
 			}
 		}
 
-		private void PipeClient_OnAfterConnect(string json) {
+		private void PipeClient_OnAfterConnect(string pipeName) {
 			try {
 				if (_dataRequestTimer != null) {
 					_dataRequestTimer.Enabled = true;
@@ -461,7 +459,7 @@ namespace QuameTra {
 			LogHelper.Info($"RemoveFromManagedFiles {fileState.FilePath},{fileState.FolderId}");
 
 			lock (_allManagedFiles) {
-                _allManagedFiles.TryRemove(GetKey(Path.GetFileName(fileState.FilePath), fileState.FolderId), out var value);
+                _allManagedFiles.TryRemove(GetKey(Path.GetFileName(fileState.FilePath), fileState.FolderId), out _);
 			}
 		}
 
@@ -527,11 +525,11 @@ namespace QuameTra {
 				lock (this._allManagedFiles) {
 					//Easiest is to remove all and add them again
                     _allManagedFiles.Clear();
-                    foreach (var l in allSyncLocations) {
+                    foreach (var syncLocation in allSyncLocations) {
 
                         try {
-                            _allManagedFiles.AddOrUpdate(GetKey(l.filename, l.location), l, (key, oldValue) => {
-                                return l;
+                            _allManagedFiles.AddOrUpdate(GetKey(syncLocation.filename, syncLocation.location), syncLocation, (key, oldValue) => {
+                                return syncLocation;
                             });
 						}
 						catch {
@@ -581,7 +579,7 @@ namespace QuameTra {
 			: 
 				base(factory, serviceProvider, "AddIn", "ThisAddIn")
 		{
-			QuameTra.Globals.Factory = factory;
+			Globals.Factory = factory;
 		}
 		
 		[System.Diagnostics.DebuggerNonUserCode()]
@@ -590,7 +588,7 @@ namespace QuameTra {
 		protected override void Initialize() {
 			base.Initialize();
 			this.Application = this.GetHostItem<Microsoft.Office.Interop.Excel.Application>(typeof(Microsoft.Office.Interop.Excel.Application), "Application");
-            QuameTra.Globals.ThisAddIn = this;
+            Globals.ThisAddIn = this;
 			System.Windows.Forms.Application.EnableVisualStyles();
 			this.InitializeCachedData();
 			this.InitializeControls();
@@ -679,8 +677,8 @@ namespace QuameTra {
 		[System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "15.0.0.0")]
 		[System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
 		private void InitializeControls() {
-			this.CustomTaskPanes = QuameTra.Globals.Factory.CreateCustomTaskPaneCollection(null, null, "CustomTaskPanes", "CustomTaskPanes", this);
-			this.VstoSmartTags = QuameTra.Globals.Factory.CreateSmartTagCollection(null, null, "VstoSmartTags", "VstoSmartTags", this);
+			this.CustomTaskPanes = Globals.Factory.CreateCustomTaskPaneCollection(null, null, "CustomTaskPanes", "CustomTaskPanes", this);
+			this.VstoSmartTags = Globals.Factory.CreateSmartTagCollection(null, null, "VstoSmartTags", "VstoSmartTags", this);
 		}
 		
 		[System.Diagnostics.DebuggerNonUserCode()]

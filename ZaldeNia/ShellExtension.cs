@@ -64,7 +64,7 @@ namespace ZaldeNia
 
             string overlayRegPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers";
             List<string> keys = RegistryUtils.Enum3264Keys(RegistryHive.LocalMachine, overlayRegPath);
-            bool fItemCountOk = false;
+            bool fOrderOk = false;
             if (keys == null)
             {
                 fAllKeysOk = false;
@@ -73,7 +73,7 @@ namespace ZaldeNia
             else
             {
                 var idx = keys.FindIndex(b => b.IndexOf("TalveZoOverlayIcon", StringComparison.InvariantCultureIgnoreCase) > -1);
-                fItemCountOk = idx > -1 && idx < 10;
+                fOrderOk = idx > -1 && idx < 10;
                 LogHelper.Info($"Shelloverlay idx={idx}: {string.Join("|", keys)}");
             }
 
@@ -86,12 +86,11 @@ namespace ZaldeNia
                 LogHelper.Info("Shell extension tests OK.");
             }
 
-            var ret = new RegistryShellResult
+            return new RegistryShellResult
             {
                 ValidKeys = fAllKeysOk,
-                ValidOrder = fItemCountOk
+                ValidOrder = fOrderOk
             };
-            return ret;
         }
     }
 #endif

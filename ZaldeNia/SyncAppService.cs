@@ -86,7 +86,7 @@ namespace ZaldeNia
                     AppContext.LogsManager = logsManager;
                     logsManager.Init(AppContext);
                 }
-                FileWatcherBase watcher = _agentMode ? (FileWatcherBase)new FileSystemEventsListenerService() : new FileSystemEventsListenerApp();
+                FileWatcherBase watcher = _agentMode ? new FileSystemEventsListenerService() : new FileSystemEventsListenerApp();
                 watcher.AppContext = AppContext;
                 AppContext.FileWatcherProvider = watcher;
                 var manager = new SyncManagerApp { AppContext = AppContext };

@@ -378,7 +378,7 @@ namespace WELRAREX.FileWatchers
 			bool success = true;
 			try
 			{
-				foreach (var file in dir.GetFilesOrDirsRecursive(DirectoryUtils.WILDCARD, excludeFiles: new List<string>() { AppContext.DrIniFile }))
+				foreach (var file in dir.GetFilesOrDirsRecursive(DirectoryUtils.WILDCARD, filePatterns: new List<string>() { AppContext.DrIniFile }))
 				{
 					try
 					{

@@ -75,7 +75,7 @@ namespace WELRAREX.Models
                 include = folder.IncludeRegEx.GetValueOrEmpty(),
                 exclude = folder.ExcludeRegEx.GetValueOrEmpty(),
                 path = folder.FolderPath,
-                createTimestampUtcMs = (long)(DateUtils.UnixTimestampMiliseconds(folder.FolderPath.GetDirectoryCreateTimeUtc()) * 1000)
+                createTimestampUtcMs = (long)(DateUtils.UnixTimestampWithMilliseconds(folder.FolderPath.GetDirectoryCreateTimeUtc()) * 1000)
         };
 
             // Resolving the alias can throw; the failure is only logged, and the setting is still

@@ -233,18 +233,18 @@ namespace WELRAREX.Syncers
             string fileNameWithoutExtention = Path.GetFileNameWithoutExtension(_excelinf.OrigFileFullPath);
 
             MultipartFormDataContent content = new MultipartFormDataContent(){
-            RestUtils.AddContentDisposionParam("application/json", "Accept"),
-            RestUtils.AddContentDisposionParam("application/json", "Content-Type"),
-            RestUtils.AddContentDisposionParam(FileSyncRequest.SyncFileConfig.FolderID, "location_uuid"),
-            RestUtils.AddContentDisposionParam(Path.GetExtension(_excelinf.OrigFileFullPath), "file_format"),
-            RestUtils.AddContentDisposionParam("True", "location_based"),
-            RestUtils.AddContentDisposionParam("False", "auto_save"),
-            RestUtils.AddContentDisposionParam("True", "auto_sync"),
-            RestUtils.AddContentDisposionParam(Context.MachineKey, "machine_id"),
-            RestUtils.AddContentDisposionParam(FileSyncRequest.SyncFileConfig.Drive, "drive"),
-            RestUtils.AddContentDisposionParam(FileSyncRequest.SyncFileConfig.INode, "inode"),
-            RestUtils.AddContentDisposionParam(FileSyncRequest.SyncFileConfig.ParentINode, "parent_inode"),
-            RestUtils.AddContentDisposionParam(FileSyncRequest.SyncFileConfig.DirCreatedAt.ToString(), "dir_created_timestamp")};
+            RestUtils.AddContentDispositionParam("application/json", "Accept"),
+            RestUtils.AddContentDispositionParam("application/json", "Content-Type"),
+            RestUtils.AddContentDispositionParam(FileSyncRequest.SyncFileConfig.FolderID, "location_uuid"),
+            RestUtils.AddContentDispositionParam(Path.GetExtension(_excelinf.OrigFileFullPath), "file_format"),
+            RestUtils.AddContentDispositionParam("True", "location_based"),
+            RestUtils.AddContentDispositionParam("False", "auto_save"),
+            RestUtils.AddContentDispositionParam("True", "auto_sync"),
+            RestUtils.AddContentDispositionParam(Context.MachineKey, "machine_id"),
+            RestUtils.AddContentDispositionParam(FileSyncRequest.SyncFileConfig.Drive, "drive"),
+            RestUtils.AddContentDispositionParam(FileSyncRequest.SyncFileConfig.INode, "inode"),
+            RestUtils.AddContentDispositionParam(FileSyncRequest.SyncFileConfig.ParentINode, "parent_inode"),
+            RestUtils.AddContentDispositionParam(FileSyncRequest.SyncFileConfig.DirCreatedAt.ToString(), "dir_created_timestamp")};
             // The file name without extension is passed for two separate URL parameters.
             return PostMultiParamGeneric(Context.Urls.CreateFileBox(_excelinf.OrigFileNameOnly, FileSyncRequest.DirectoryName, fileNameWithoutExtention, fileNameWithoutExtention), content,
                 (string stringContent) =>{
@@ -360,10 +360,10 @@ namespace WELRAREX.Syncers
             string url = Context.Urls.UploadFileToDocument(_excelinf.OrigFileNameOnly);
 
             MultipartFormDataContent content = new MultipartFormDataContent() {
-            RestUtils.AddContentDisposionParam("application/json", "Accept"),
-            RestUtils.AddContentDisposionParam("application/json", "Content-Type"),
-            RestUtils.AddContentDisposionParam(_excelinf.OrigFileNameOnly, "name"),
-            RestUtils.AddContentDisposionParam(FileSyncRequest.SyncFileConfig.FolderID, "location_uuid")};
+            RestUtils.AddContentDispositionParam("application/json", "Accept"),
+            RestUtils.AddContentDispositionParam("application/json", "Content-Type"),
+            RestUtils.AddContentDispositionParam(_excelinf.OrigFileNameOnly, "name"),
+            RestUtils.AddContentDispositionParam(FileSyncRequest.SyncFileConfig.FolderID, "location_uuid")};
             return PostMultiParamGeneric(url, content,
                  (string stringContent) =>{
                      var documentObj =  stringContent.DeserializeJSON<DocumentUploadResponse>();

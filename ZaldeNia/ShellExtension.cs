@@ -30,7 +30,7 @@ namespace ZaldeNia
             return true;
         }
 
-        private static bool CheckRegistryAndExtensionExistance(RegistryHive registryHive, string regPath)
+        private static bool CheckRegistryAndExtensionExistence(RegistryHive registryHive, string regPath)
         {
             var extFileName = RegistryUtils.Read3264ValueAsString(registryHive, regPath);
             bool fileExists = false;
@@ -57,10 +57,10 @@ namespace ZaldeNia
             if (!DoRegistryCheck(RegistryHive.ClassesRoot, @"CLSID\{373B85FC-29C5-4E42-981A-FDDD5C79A0D2}", "TalveZoShlExt Class")) fAllKeysOk = false;
             if (!DoRegistryCheck(RegistryHive.ClassesRoot, @"CLSID\{7C37F91B-0787-4A7F-AB67-AB6F08772D7C}", "TalveZoOverlay Class")) fAllKeysOk = false;
 
-            if (!CheckRegistryAndExtensionExistance(RegistryHive.ClassesRoot, @"CLSID\{373B85FC-29C5-4E42-981A-FDDD5C79A0D2}\InprocServer32")) fAllKeysOk = false;
-            if (!CheckRegistryAndExtensionExistance(RegistryHive.LocalMachine, @"SOFTWARE\Classes\CLSID\{373B85FC-29C5-4E42-981A-FDDD5C79A0D2}\InprocServer32")) fAllKeysOk = false;
-            if (!CheckRegistryAndExtensionExistance(RegistryHive.ClassesRoot, @"CLSID\{7C37F91B-0787-4A7F-AB67-AB6F08772D7C}\InprocServer32")) fAllKeysOk = false;
-            if (!CheckRegistryAndExtensionExistance(RegistryHive.LocalMachine, @"SOFTWARE\Classes\CLSID\{7C37F91B-0787-4A7F-AB67-AB6F08772D7C}\InprocServer32")) fAllKeysOk = false;
+            if (!CheckRegistryAndExtensionExistence(RegistryHive.ClassesRoot, @"CLSID\{373B85FC-29C5-4E42-981A-FDDD5C79A0D2}\InprocServer32")) fAllKeysOk = false;
+            if (!CheckRegistryAndExtensionExistence(RegistryHive.LocalMachine, @"SOFTWARE\Classes\CLSID\{373B85FC-29C5-4E42-981A-FDDD5C79A0D2}\InprocServer32")) fAllKeysOk = false;
+            if (!CheckRegistryAndExtensionExistence(RegistryHive.ClassesRoot, @"CLSID\{7C37F91B-0787-4A7F-AB67-AB6F08772D7C}\InprocServer32")) fAllKeysOk = false;
+            if (!CheckRegistryAndExtensionExistence(RegistryHive.LocalMachine, @"SOFTWARE\Classes\CLSID\{7C37F91B-0787-4A7F-AB67-AB6F08772D7C}\InprocServer32")) fAllKeysOk = false;
 
             string overlayRegPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers";
             List<string> keys = RegistryUtils.Enum3264Keys(RegistryHive.LocalMachine, overlayRegPath);

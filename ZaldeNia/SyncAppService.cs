@@ -82,9 +82,8 @@ namespace ZaldeNia
             {
                 if (AppContext.LogsManager == null)
                 {
-                    var logsManager = new ServerLogsManager();
-                    AppContext.LogsManager = logsManager;
-                    logsManager.Init(AppContext);
+                    AppContext.LogsManager = new ServerLogsManager();
+                    AppContext.LogsManager.Init(AppContext);
                 }
                 FileWatcherBase watcher = _agentMode ? new FileSystemEventsListenerService() : new FileSystemEventsListenerApp();
                 watcher.AppContext = AppContext;
